@@ -522,7 +522,7 @@ internal sealed class BodyIndex
                 var serialize = extension.Equals(".pdf", StringComparison.OrdinalIgnoreCase)
                     || extension.Equals(".doc", StringComparison.OrdinalIgnoreCase) || extension.Equals(".xls", StringComparison.OrdinalIgnoreCase) || extension.Equals(".ppt", StringComparison.OrdinalIgnoreCase) || extension.Equals(".rtf", StringComparison.OrdinalIgnoreCase);
                 if (serialize) serialComLock.Wait(token);
-                try { CollectSections(ContentExtract.Read(path, token)); } finally { if (serialize) serialComLock.Release(); }
+                try { CollectSections(ContentExtract.Read(path, token, null!)); } finally { if (serialize) serialComLock.Release(); }
             }
             if (extracted.Count == 0) throw new InvalidDataException(hadContent ? DeskLanguage.Text("内容没有可检索的文字或数字，可能只有编码串或符号。", "No searchable letters or numbers. The contents may be encoded data or symbols.") : extension.Equals(".pdf", StringComparison.OrdinalIgnoreCase) ? DeskLanguage.Text("PDF 没有可提取或识别的文字。", "No text could be extracted or recognized in this PDF.") : DeskLanguage.Text("没有可提取的文字。", "No text could be extracted."));
             // Size and time are checked after reading, so text from a file that changed mid-read

@@ -671,11 +671,11 @@ public partial class BodySearchPane : UserControl
             if (_closing) return;
             _ready = index.HasIndexedFiles();
             UpdateControls();
-            if (result.indexed > 0 || result.removed > 0)
+            if (result.Indexed > 0 || result.Removed > 0)
             {
                 if (!_busy && !_searching) IndexStatus.Text = DeskLanguage.Text(
-                    $"已自动后台增量索引 {result.indexed:N0} 个 · 移除 {result.removed:N0} 个",
-                    $"Background sync: {result.indexed:N0} indexed · {result.removed:N0} removed");
+                    $"已自动后台增量索引 {result.Indexed:N0} 个 · 移除 {result.Removed:N0} 个",
+                    $"Background sync: {result.Indexed:N0} indexed · {result.Removed:N0} removed");
             }
         }
         catch (OperationCanceledException) when (_closing) { }

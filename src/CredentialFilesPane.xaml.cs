@@ -39,7 +39,7 @@ public partial class CredentialFilesPane : System.Windows.Controls.UserControl
 		if (decryptOnly && _files.Count == 0) Status.Text = DeskLanguage.Text("当前为只读模式 · 仅支持解密已加密文件，激活永久版后可加密新文件。", "Read-only mode · Only decrypting existing files is allowed; activate a permanent license to encrypt.");
 	}
 
-	internal void ConfigureDemo(DemoWorkspace demo)
+	internal void ConfigureDemo(DemoWorkspace? demo)
 	{
 		_demo = demo;
 		if (demo is not null)

@@ -3,7 +3,6 @@ using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Text;
-using Zentario.Desk.Import;
 
 namespace Zentario.Desk;
 

@@ -76,5 +76,5 @@ internal sealed class DeskAccessState
         }
     }
 
-    internal string TryActivate(string code) => LicenseActivation.ActivateWithKey(_profile, _spkiSha256, code);
+    internal string? TryActivate(string code) => LicenseActivation.ActivateWithKey(_profile, _spkiSha256, code);
 }

@@ -8,6 +8,7 @@ internal static class DeskLanguage
     /// <summary>True for the English edition.</summary>
     public static bool IsEnglish { get; } = true;
     public static string Text(string chinese, string english) => IsEnglish ? english : chinese;
+    public static string Format(string format, params object?[] args) => string.Format(System.Globalization.CultureInfo.CurrentCulture, format, args);
 
     /// <summary>Localizes an index-decision cause stored by the 简体中文 edition when viewed in the English edition.
     /// The marker is the text before the first `:` separator.</summary>

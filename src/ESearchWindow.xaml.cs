@@ -54,7 +54,7 @@ public partial class ESearchWindow : Window
             // The text is read on the UI thread before moving the work to the background.
             var query = QueryBox.Text;
             _last = await Task.Run(() => benchmark.Compare(query, _stop.Token));
-            Timing.Text = $"正式版 {_last.OriginalMedianMilliseconds:F1} ms ｜ 紧凑整数版 {_last.CompactMedianMilliseconds:F1} ms ｜ 返回前 {Math.Min(100, _last.Original.Count)} / {Math.Min(100, _last.Compact.Count)} 行";
+            Timing.Text = $"正式版 {_last.OriginalMs:F1} ms ｜ 紧凑整数版 {_last.CompactMs:F1} ms ｜ 返回前 {Math.Min(100, _last.Original.Count)} / {Math.Min(100, _last.Compact.Count)} 行";
             RenderResults();
         }
         catch (OperationCanceledException) { }

@@ -105,11 +105,11 @@ internal static class LicenseActivation
             // Exit state carries zeroed 32-byte buffers so callers never see null arrays.
             return new DeskAccessState(
                 DeskStartupMode.Exit,
-                licenseId: "",
-                daysRemaining: 0,
-                licenseHasTime: false,
-                freshnessEstablished: false,
-                pendingFirstReadOnlyGrace: false,
+                deviceCode: "",
+                daysLeft: 0,
+                invalidLicense: false,
+                clockTampered: false,
+                trialCorrupted: false,
                 profile,
                 new byte[32],
                 new byte[32],

@@ -233,7 +233,7 @@ public partial class MainWindow : Window
             {
                IndexLocation loaded = demo is null && !_eCompact
                   ? IndexLocation.Load(data)
-                  : new IndexLocation(data);
+                  : new IndexLocation(data, []);
                IndexLocation startupLocation = loaded;
                // Missing or unparsable seen file means everything counts as new since time zero.
                long startupSince = File.Exists(_seenFile) &&
@@ -351,19 +351,18 @@ public partial class MainWindow : Window
          startupStop.Cancel();
          startupStop.Dispose();
          _refresh.Stop(); _debounce.Stop();
-         _checkup?.Dispose(); _scrubber?.Dispose();
+         _checkup?.Dispose(); _scrubber?.Dispose(); _evidence?.Dispose();
          (OcrPage.Content as OcrRecognitionPane)?.CancelRecognition();
          Passwords.LockVault(); _index?.Dispose();
       };
    }
 
    /// <summary>
-   /// Non-original editions always force a full scan; orphan vectors are kept in demo mode.
+   /// Only the Original edition waits for "Check / Resume scan"; the others scan in full on their own.
    /// </summary>
    private FileIndex OpenFileIndex(IndexLocation location, bool readOnly = false) => new(
-      location.Folder, onScanAttemptChanged: null, forceFullScan: _mode != IndexMode.Original,
-      startPeriodic: true, deleteOrphanVectors: _demo is null, retainAtStartup: location.Retained,
-      deleteDatabaseFile: false, isReadOnly: readOnly);
+      location.Folder, compact: _mode == IndexMode.ECompact, manualFullScans: _mode == IndexMode.Original,
+      otherStorageFolders: location.Retained, readOnly: readOnly);
 
    private void ShowReadOnlyStatuses(FileIndex index)
    {

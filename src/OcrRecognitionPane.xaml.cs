@@ -12,6 +12,8 @@ using Windows.Graphics.Imaging;
 using Windows.Media.Ocr;
 using Windows.Storage;
 using Windows.Storage.Streams;
+using BitmapDecoder = Windows.Graphics.Imaging.BitmapDecoder;
+using BitmapFrame = System.Windows.Media.Imaging.BitmapFrame;
 
 namespace Zentario.Desk;
 

@@ -1,6 +1,3 @@
-using Zentario.Desk.Index;
-using Zentario.Desk.Search;
-
 namespace Zentario.Desk;
 
 internal sealed record SearchComparison(List<IndexedItem> Original, List<IndexedItem> Compact, double OriginalMs, double CompactMs)

@@ -2,7 +2,7 @@ namespace Zentario.Desk;
 
 internal sealed record VideoHit : IndexedItem {
     public VideoHit(string path, long bytes, long modified, int seconds, string source, string snippet, int durationSeconds)
-        : base(System.IO.Path.GetFileName(path), path, false, bytes, modified) {
+        : base(System.IO.Path.GetFileName(path), path, false, bytes, modified, 0) {
         Seconds = seconds;
         // Timestamp is computed once here, so it never tracks later changes to Seconds.
         Timestamp = VideoExtract.FormatSeconds(seconds);
