@@ -234,6 +234,20 @@ internal sealed class OfflineOcr : IDisposable {
     private static uint[] TileOffsets(uint side, uint limit) => side <= limit
         ? [0]
         : [0, side - limit];
+    /// <summary>
+    /// A video frame larger than OcrEngine.MaxImageDimension is read in overlapping tiles, and dark
+    /// frames are inverted first so light captions on them read as dark text. A line found in two
+    /// tiles is kept once.
+    /// </summary>
+    internal async System.Threading.Tasks.Task<string[]> ReadFrameAsync(IRandomAccessStream frame, CancellationToken token) {
+        BitmapDecoder decoder = await BitmapDecoder.CreateAsync(frame).AsTask(token).ConfigureAwait(false);
+        uint limit = OcrEngine.MaxImageDimension, width = decoder.OrientedPixelWidth, height = decoder.OrientedPixelHeight;
+        List<string> lines = [];
+        foreach (uint y in TileOffsets(height, limit))
+            foreach (uint x in TileOffsets(width, limit))
+                lines.AddRange(await RecognizeAsync(decoder, GetEngine(), new BitmapTransform { Bounds = new BitmapBounds { X = x, Y = y, Width = Math.Min(width, limit), Height = Math.Min(height, limit) } }, token, normalizeDark: true).ConfigureAwait(false));
+        return lines.Distinct().ToArray();
+    }
     private async System.Threading.Tasks.Task<IReadOnlyList<ContentSection>> ReadPdfAsync(string path, ContentSection[] native, CancellationToken token) {
         using IRandomAccessStream input = await OpenAsync(path, token).ConfigureAwait(false);
         PdfDocument pdf;
