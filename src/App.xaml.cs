@@ -31,7 +31,8 @@ public partial class App : Application
             }
         }
         string[] args = e.Args;
-        Window window = args.Contains("--e-search")
+        // The comparison reads the personal index, so it needs the search grant and no demo.
+        Window window = args.Contains("--e-search") && _demo is null && access.CanSearchIndex
             ? new ESearchWindow(Path.Combine(IndexLocation.Load(Path.Combine(local, "Zentario", "Desk")).Folder, "index.db"))
             : new MainWindow(args.Contains("--e-compact") ? IndexMode.ECompact : args.Contains("--compact") ? IndexMode.Compact : IndexMode.Original, _demo, access);
         MainWindow = window;

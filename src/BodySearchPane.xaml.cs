@@ -714,7 +714,7 @@ public partial class BodySearchPane : UserControl
         return true;
     }
 
-    private sealed class ProgressRow(string path) : System.ComponentModel.INotifyPropertyChanged
+    internal sealed class ProgressRow(string path) : System.ComponentModel.INotifyPropertyChanged
     {
         private BodyFileState _state;
         public string Path { get; } = path;

@@ -23,29 +23,29 @@ sealed partial class FileIndex{
         // catches up.
         watcher.Error+=(_,_)=>Volatile.Write(ref lost,true);
         watcher.EnableRaisingEvents=true;
-        bool failed=await CheckAsync(root,estimatedTotal,trigger,token);
+        bool failed=await CheckAsync(root,estimatedTotal,afterLaunch,trigger,token);
         var due=_clock.GetUtcNow()+RepairRetryInterval;
         while(true){
-            // A manual request is looked for every second, since RequestFullScan only queues it.
-            if(_manualFullScans&&_requestedScans.ContainsKey(root))return ManualCheck;
-            if(Volatile.Read(ref lost))return ScheduledCheck;
-            var wait=due-_clock.GetUtcNow();if(wait<=TimeSpan.Zero)return failed?ScheduledRetry:ScheduledCheck;
             using(var tick=CancellationTokenSource.CreateLinkedTokenSource(token)){
-                tick.CancelAfter(wait<TimeSpan.FromSeconds(1)?wait:TimeSpan.FromSeconds(1));
-                try{await changes.Reader.WaitToReadAsync(tick.Token);}catch(OperationCanceledException)when(!token.IsCancellationRequested){continue;}
+                var wait=due-_clock.GetUtcNow();tick.CancelAfter(wait<TimeSpan.Zero?TimeSpan.Zero:wait<TimeSpan.FromSeconds(1)?wait:TimeSpan.FromSeconds(1));
+                // A short pause lets a burst of events for one file fold into one write.
+                try{if(await changes.Reader.WaitToReadAsync(tick.Token))await Task.Delay(250,token);}catch(OperationCanceledException)when(!token.IsCancellationRequested){}
             }
-            // A short pause lets a burst of events for one file fold into one write.
-            await Task.Delay(250,token);
+            // Queued changes are written before any return, so none is lost between passes.
             var paths=new Dictionary<string,bool>(StringComparer.OrdinalIgnoreCase);
             while(changes.Reader.TryRead(out var change))paths[change.Path]=paths.GetValueOrDefault(change.Path)||change.Arrived;
-            using var db=Open();if(Apply(db,root,paths,null,token)>0)Updated?.Invoke();
+            if(paths.Count>0){using var db=Open();if(Apply(db,root,paths,null,token)>0)Updated?.Invoke();}
+            // A manual request is looked for every second, since RequestFullScan only queues it.
+            if(_manualFullScans&&_requestedScans.ContainsKey(root))return ManualCheck;
+            if(Volatile.Read(ref lost))return DeskLanguage.Text("实时监听丢失变更后补查","Check after live monitoring lost changes");
+            if(_clock.GetUtcNow()>=due)return failed?ScheduledRetry:ScheduledCheck;
         }
     }
     /// <summary>
     /// Catches up from the journal and runs or resumes the full check when it is due. Returns true
     /// when the check had to skip folders, so the next pass is a retry.
     /// </summary>
-    async Task<bool> CheckAsync(string root,long? estimatedTotal,string trigger,CancellationToken token){
+    async Task<bool> CheckAsync(string root,long? estimatedTotal,bool afterLaunch,string trigger,CancellationToken token){
         using var db=Open();bool baseline;
         using(var command=db.CreateCommand()){
             command.CommandText="SELECT baseline FROM roots WHERE path=$root";command.Parameters.AddWithValue("$root",root);
@@ -61,7 +61,10 @@ sealed partial class FileIndex{
             else if(read is not null){if(Apply(db,root,read.Paths,read.Next,token)>0)Updated?.Invoke();caughtUp=true;}
         }
         bool requested=_manualFullScans&&_requestedScans.TryRemove(root,out _);
-        bool repair=_manualFullScans?requested:!baseline||!caughtUp||!ShouldDeferRepair(db,root,trigger,ReadSkippedCoverage(db,root)>0);
+        // Without a journal that caught up, changes are unknown after a launch, a reset journal, a
+        // lost watcher or an interruption; a scheduled pass had the watcher running all along.
+        bool repair=_manualFullScans?requested:!baseline||discard||!caughtUp&&(afterLaunch||trigger is not (ScheduledCheck or ScheduledRetry))||
+            !ShouldDeferRepair(db,root,trigger,ReadSkippedCoverage(db,root)>0);
         if(!repair){
             if(discard)WriteJournalPosition(db,root,null);
             Status?.Invoke(root,baseline&&ReadScanGeneration(db,root)is null?MonitoringStatus(ReadSkippedCoverage(db,root)):

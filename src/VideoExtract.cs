@@ -20,7 +20,7 @@ internal static class VideoExtract
         { ".mp4", ".m4v", ".mkv", ".webm", ".mov", ".avi", ".wmv", ".mpg", ".mpeg", ".ts", ".m2ts", ".3gp", ".flv", ".ogv" };
     static readonly string[] SubtitleExtensions = [".srt", ".vtt", ".ass", ".ssa"];
     // A cue time such as 01:02:03,456 (SRT), 02:03.456 (VTT) or 1:02:03.45 (ASS).
-    static readonly Regex CueTime = new(@"^\s*(?:(\d+):)?(\d{1,2}):(\d{2})[.,]\d+", RegexOptions.CultureInvariant);
+    static readonly Regex CueTime = new(@"^\s*(?:(\d{1,5}):)?(\d{1,2}):(\d{2})[.,]\d+", RegexOptions.CultureInvariant);
     static readonly Regex Markup = new(@"<[^>]*>|\{[^}]*\}", RegexOptions.CultureInvariant);
 
     internal static string FormatSeconds(int seconds) => $"{seconds / 3600:00}:{seconds / 60 % 60:00}:{seconds % 60:00}";
@@ -62,7 +62,8 @@ internal static class VideoExtract
         try { file = TagLib.File.Create(path); }
         // A container TagLibSharp does not know has no tags to read; the other sources still apply.
         catch (TagLib.UnsupportedFormatException) { return 0; }
-        catch (TagLib.CorruptFileException exc) { throw new InvalidDataException(DeskLanguage.Text("媒体文件已损坏：", "The media file is damaged: ") + exc.Message, exc); }
+        // TagLibSharp reports some damaged tags with general exceptions; they mean a damaged file too.
+        catch (Exception exc) when (exc is not (IOException or UnauthorizedAccessException)) { throw new InvalidDataException(DeskLanguage.Text("媒体文件已损坏：", "The media file is damaged: ") + exc.Message, exc); }
         using (file)
         {
             var tag = file.Tag;

@@ -3,10 +3,10 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Media;
 using System.Windows.Threading;
 using Microsoft.Data.Sqlite;
 using Microsoft.Win32;
+using ProgressRow = Zentario.Desk.BodySearchPane.ProgressRow;
 
 namespace Zentario.Desk;
 
@@ -451,35 +451,5 @@ public partial class VideoSearchPane : UserControl
         }
         _stop.Dispose();
         return true;
-    }
-
-    private sealed class ProgressRow(string path) : System.ComponentModel.INotifyPropertyChanged
-    {
-        private BodyFileState _state;
-        public string Path { get; } = path;
-        public string Status => _state switch
-        {
-            BodyFileState.Indexed => DeskLanguage.Text("已索引", "Indexed"),
-            BodyFileState.Reused => DeskLanguage.Text("已索引 · 未变", "Indexed · Unchanged"),
-            BodyFileState.Skipped => DeskLanguage.Text("未索引", "Not indexed"),
-            BodyFileState.Processing => DeskLanguage.Text("正在处理", "Processing"),
-            _ => DeskLanguage.Text("等待处理", "Waiting")
-        };
-        public Brush Color => _state switch
-        {
-            BodyFileState.Indexed or BodyFileState.Reused => Brushes.ForestGreen,
-            BodyFileState.Skipped => Brushes.DarkOrange,
-            BodyFileState.Processing => Brushes.RoyalBlue,
-            _ => Brushes.DimGray
-        };
-
-        public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
-
-        public void SetState(BodyFileState state)
-        {
-            _state = state;
-            PropertyChanged?.Invoke(this, new(nameof(Status)));
-            PropertyChanged?.Invoke(this, new(nameof(Color)));
-        }
     }
 }
