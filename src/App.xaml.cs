@@ -43,7 +43,11 @@ public partial class App : Application
     protected override void OnExit(ExitEventArgs e)
     {
         if (_demo is not null)
+        {
+            // Pooled connections still hold the demo index files open, and Windows refuses to delete open files.
+            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
             try { Directory.Delete(_demo.Root, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+        }
         base.OnExit(e);
     }
 }

@@ -43,6 +43,7 @@ public partial class BodySearchPane : UserControl
         // pause in typing starts a query.
         _debounce.Tick += async (_, _) => await SearchAsync();
         _watchDebounce.Tick += async (_, _) => await FlushWatchSyncAsync();
+        Query.MaxLength = BodyIndex.MaxQueryLength;
         Hits.SetDeleteVisible(true);
         Hits.FileDeletionRequested += item => FileDeletionRequested?.Invoke(item);
     }

@@ -84,50 +84,61 @@ internal sealed record IndexLocation(string Folder, string[] Retained)
         // Validate every folder before the first create can touch the destination.
         var oldBody = Path.Combine(Folder, "body");
         var newBody = Path.Combine(folder, "body");
+        var oldVideo = Path.Combine(Folder, "video");
+        var newVideo = Path.Combine(folder, "video");
         StorageMove.ValidateFolder(Folder, false);
         StorageMove.ValidateFolder(folder, false);
         StorageMove.ValidateFolder(oldBody, true);
         StorageMove.ValidateFolder(newBody, true);
+        StorageMove.ValidateFolder(oldVideo, true);
+        StorageMove.ValidateFolder(newVideo, true);
 
         var oldSearch = Path.Combine(Folder, "index.db");
         var oldBodyDatabase = Path.Combine(oldBody, "body.db");
         var newSearch = Path.Combine(folder, "index.db");
         var newBodyDatabase = Path.Combine(newBody, "body.db");
-        // Every pre-existing member of either database set at the destination is a
+        var oldVideoDatabase = Path.Combine(oldVideo, "video.db");
+        var newVideoDatabase = Path.Combine(newVideo, "video.db");
+        // Every pre-existing member of any database set at the destination is a
         // conflict.
-        foreach (var path in DatabaseFiles(newSearch).Concat(DatabaseFiles(newBodyDatabase)))
+        foreach (var path in DatabaseFiles(newSearch).Concat(DatabaseFiles(newBodyDatabase)).Concat(DatabaseFiles(newVideoDatabase)))
         {
             // This includes stray -wal, -shm or -journal files, which SQLite could otherwise apply
             // to the new database.
             StorageMove.RequireVacant(path);
         }
 
-        var sources = new List<string> { oldSearch };
-        // The body database is optional: it moves only if any of its files exist, while the search
-        // database is always required.
+        var sources = new List<(string Source, string Destination)> { (oldSearch, newSearch) };
+        // The body and video databases are optional: each moves only if any of its files exist,
+        // while the search database is always required.
         if (DatabaseFiles(oldBodyDatabase).Any(StorageMove.Exists))
         {
-            sources.Add(oldBodyDatabase);
+            sources.Add((oldBodyDatabase, newBodyDatabase));
         }
 
-        foreach (var source in sources)
+        if (DatabaseFiles(oldVideoDatabase).Any(StorageMove.Exists))
+        {
+            sources.Add((oldVideoDatabase, newVideoDatabase));
+        }
+
+        foreach (var (source, _) in sources)
         {
             RequireDatabase(source);
         }
 
-        // This also creates the destination folder itself. Staging both databases there needs the
-        // folder to exist.
+        // This also creates the destination folder itself. Staging the databases there needs the
+        // folders to exist.
         Directory.CreateDirectory(newBody);
+        Directory.CreateDirectory(newVideo);
 
         // Each entry pairs a temporary staging name with its final name, and is recorded before
         // the staging file is created so cleanup can find partial files.
         var staged = new List<(string Staging, string File)>();
         try
         {
-            StageDatabase(oldSearch, newSearch, staged);
-            if (sources.Count == 2)
+            foreach (var (source, destination) in sources)
             {
-                StageDatabase(oldBodyDatabase, newBodyDatabase, staged);
+                StageDatabase(source, destination, staged);
             }
 
             // The profile root stays in Retained so that Contains still recognizes old locations,
@@ -154,7 +165,7 @@ internal sealed record IndexLocation(string Folder, string[] Retained)
         }
 
         var retained = new List<string>();
-        foreach (var source in sources)
+        foreach (var (source, _) in sources)
         {
             // Side files are removed only after the main file is gone, so a database whose main
             // file is kept is never left without its journal or log.
@@ -169,6 +180,7 @@ internal sealed record IndexLocation(string Folder, string[] Retained)
 
         // Remove folders only when empty.
         StorageMove.RemoveEmptyFolder(oldBody, retained);
+        StorageMove.RemoveEmptyFolder(oldVideo, retained);
         // The profile root is never removed, even when it is empty.
         if (!Folder.Equals(profile, StringComparison.OrdinalIgnoreCase))
         {

@@ -25,9 +25,10 @@ public sealed class StorageTests : IDisposable
     }
 
     [Fact]
-    public void IndexMovesWithBothDatabasesAndLeavesNothingBehind()
+    public void IndexMovesWithEveryDatabaseAndLeavesNothingBehind()
     {
         var location = BuiltIndex();
+        new VideoIndex(Path.Combine(location.Folder, "video")).AddRoots([_root]);
         var target = Path.Combine(_root, "moved");
 
         Assert.Empty(location.MoveTo(Profile, target));
@@ -36,6 +37,7 @@ public sealed class StorageTests : IDisposable
         Assert.False(Directory.Exists(location.Folder));
         Assert.Empty(new FileIndex(target, requireExisting: true).Roots());
         Assert.Equal([_root], new BodyIndex(Path.Combine(target, "body"), requireExisting: true).Roots);
+        Assert.Equal([_root], new VideoIndex(Path.Combine(target, "video"), requireExisting: true).Roots);
         Assert.Empty(Directory.GetFiles(target, "*.tmp*", SearchOption.AllDirectories));
     }
 

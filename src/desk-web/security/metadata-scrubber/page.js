@@ -55,5 +55,6 @@
   // The desktop app fills this input with the supported files of a chosen folder.
   folderInput.addEventListener("change", () => {
     if (folderInput.files.length) addFiles(Array.from(folderInput.files));
+    folderInput.value = "";
   });
 })();
