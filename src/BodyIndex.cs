@@ -119,30 +119,35 @@ internal sealed class BodyIndex
     public bool AddRoots(IEnumerable<string> paths)
     {
         if (_readOnly) throw new InvalidOperationException(DeskLanguage.Text("当前为只读模式，激活后可添加正文目录。", "Read-only mode. Activate to add content folders."));
-        var next = new List<string>(_roots);
-        foreach (var input in paths)
+        // Roots change under the write lock, so a refresh, sync or clear never sees them change.
+        _writeLock.Wait(); try
         {
-            var root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(input));
-            if (IsStoragePath(root)) throw new InvalidDataException(DeskLanguage.Text("不能把索引库目录加入正文索引。", "An index storage folder cannot be added to content indexing."));
-            // A root already covered by an existing one is dropped. A new parent replaces any
-            // roots beneath it, so roots never nest.
-            if (!next.Any(parent => Within(root, parent)))
+            var next = new List<string>(_roots);
+            foreach (var input in paths)
             {
-                next.RemoveAll(child => Within(child, root));
-                next.Add(root);
+                var root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(input));
+                if (IsStoragePath(root)) throw new InvalidDataException(DeskLanguage.Text("不能把索引库目录加入正文索引。", "An index storage folder cannot be added to content indexing."));
+                // A root already covered by an existing one is dropped. A new parent replaces any
+                // roots beneath it, so roots never nest.
+                if (!next.Any(parent => Within(root, parent)))
+                {
+                    next.RemoveAll(child => Within(child, root));
+                    next.Add(root);
+                }
             }
+            // The comparison is case-insensitive and order-sensitive, and nothing is written when the
+            // set is unchanged.
+            if (_roots.SequenceEqual(next, StringComparer.OrdinalIgnoreCase)) return false;
+            using var db = Open();
+            using var tx = db.BeginTransaction();
+            using var clear = db.CreateCommand();
+            clear.Transaction = tx; clear.CommandText = "DELETE FROM roots"; clear.ExecuteNonQuery();
+            clear.CommandText = "INSERT INTO roots(path) VALUES($path)";
+            var path = clear.Parameters.Add("$path", SqliteType.Text);
+            foreach (var root in next) { path.Value = root; clear.ExecuteNonQuery(); }
+            tx.Commit(); _roots.Clear(); _roots.AddRange(next); return true;
         }
-        // The comparison is case-insensitive and order-sensitive, and nothing is written when the
-        // set is unchanged.
-        if (_roots.SequenceEqual(next, StringComparer.OrdinalIgnoreCase)) return false;
-        using var db = Open();
-        using var tx = db.BeginTransaction();
-        using var clear = db.CreateCommand();
-        clear.Transaction = tx; clear.CommandText = "DELETE FROM roots"; clear.ExecuteNonQuery();
-        clear.CommandText = "INSERT INTO roots(path) VALUES($path)";
-        var path = clear.Parameters.Add("$path", SqliteType.Text);
-        foreach (var root in next) { path.Value = root; clear.ExecuteNonQuery(); }
-        tx.Commit(); _roots.Clear(); _roots.AddRange(next); return true;
+        finally { _writeLock.Release(); }
     }
 
     public void ClearRoot(string folder, CancellationToken token)
@@ -236,29 +241,31 @@ internal sealed class BodyIndex
                 var inputChannel = Channel.CreateBounded<(FileInfo File, bool Existed, (long Id, long Bytes, long Modified, string? Issue) Previous)>(new BoundedChannelOptions(capacity: 40) { SingleWriter = true, SingleReader = false });
                 var outputChannel = Channel.CreateBounded<ExtractedFileWork>(new BoundedChannelOptions(capacity: 80) { SingleWriter = false, SingleReader = true });
                 using var serialComLock = new SemaphoreSlim(1, 1);
+                // Stopping the workers on their own token lets a failed write end them too.
+                using var stop = CancellationTokenSource.CreateLinkedTokenSource(token);
 
                 var producer = Task.Run(async () =>
                 {
                     try
                     {
                         foreach (var work in workItems)
-                            await inputChannel.Writer.WriteAsync(work, token).ConfigureAwait(false);
+                            await inputChannel.Writer.WriteAsync(work, stop.Token).ConfigureAwait(false);
                     }
                     finally
                     {
                         inputChannel.Writer.Complete();
                     }
-                }, token);
+                }, stop.Token);
 
                 var consumers = Enumerable.Range(0, 10).Select(_ => Task.Run(async () =>
                 {
-                    await foreach (var work in inputChannel.Reader.ReadAllAsync(token).ConfigureAwait(false))
+                    await foreach (var work in inputChannel.Reader.ReadAllAsync(stop.Token).ConfigureAwait(false))
                     {
                         fileProgress?.Invoke([new BodyFileProgress(work.File.FullName, BodyFileState.Processing)]);
-                        var extracted = ExtractFileWork(work.File, work.Existed, work.Previous, serialComLock, ocrPool, token);
-                        await outputChannel.Writer.WriteAsync(extracted, token).ConfigureAwait(false);
+                        var extracted = ExtractFileWork(work.File, work.Existed, work.Previous, serialComLock, ocrPool, stop.Token);
+                        await outputChannel.Writer.WriteAsync(extracted, stop.Token).ConfigureAwait(false);
                     }
-                }, token)).ToArray();
+                }, stop.Token)).ToArray();
 
                 // The output completes only after all consumers finish. ExecuteSynchronously and
                 // CancellationToken.None make sure Complete runs even after a fault or
@@ -341,6 +348,10 @@ internal sealed class BodyIndex
                 {
                     writer?.Dispose();
                     batchTx?.Dispose();
+                    // The workers are stopped and awaited, so none waits on a full channel or
+                    // uses the OCR pool after it is disposed.
+                    stop.Cancel();
+                    try { Task.WaitAll(producer, aggregatorTask); } catch (AggregateException) { }
                     throw;
                 }
 
@@ -738,6 +749,7 @@ internal sealed class BodyIndex
         // Two runes that are both Han give one pair token. Anything else gives null, and the query
         // falls back to scanning sections.
         var pair = units == 2 ? ChinesePairs(term).SingleOrDefault() : null;
+        if (_readOnly && !File.Exists(DatabasePath)) return new BodyResults([], timing.Elapsed);
         using var db = Open();
         // find_position returns a 1-based index, with 0 meaning no match. It filters out FTS
         // candidates the index only roughly matched, and it gives the preview anchor.

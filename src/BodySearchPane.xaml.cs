@@ -488,7 +488,7 @@ public partial class BodySearchPane : UserControl
             UpdateControls();
             // Search can be the last running task when a close was requested, so it too may
             // release the shutdown.
-            if (_closing && !IsBusy) ShutdownReady?.Invoke();
+            if (_closing && !IsBusy && !_syncingWatch) ShutdownReady?.Invoke();
         }
     }
 

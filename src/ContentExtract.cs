@@ -116,7 +116,7 @@ internal static class ContentExtract
         if (head.Length >= 4 && head[0] == 'P' && head[1] == 'K' && head[2] == 3 && head[3] == 4) return ReadOffice(path, token);
         // Only the first 64 bytes are checked; a BOM, spaces and line breaks ahead of the marker
         // are ignored.
-        string text = Encoding.ASCII.GetString(head).TrimStart('\uFEFF', ' ', '\t', '\r', '\n');
+        string text = Encoding.UTF8.GetString(head).TrimStart('\uFEFF', ' ', '\t', '\r', '\n');
         if (text.StartsWith("MIME-Version:", StringComparison.OrdinalIgnoreCase)
             || text.StartsWith("<html", StringComparison.OrdinalIgnoreCase)
             || text.StartsWith("<!DOCTYPE", StringComparison.OrdinalIgnoreCase)
@@ -132,7 +132,8 @@ internal static class ContentExtract
     internal static ContentSection[] ReadPdfNative(string path, CancellationToken token)
         => [.. ReadPdf(path, token, true).Where(page => page.Text.EnumerateRunes().Any(Rune.IsLetterOrDigit))];
 
-    private static FileStream Open(string path) => new(path, FileMode.Open, FileAccess.Read, FileShare.Read);
+    // Writers are shared with, so a log another program still holds open can be read.
+    private static FileStream Open(string path) => new(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
 
     private static string ReadPlain(string path, bool isLog)
     {
@@ -379,7 +380,8 @@ internal static class ContentExtract
 
     private static class WindowsTextFilter
     {
-        private const int EndChunks = unchecked((int)0x80041700), NoMoreText = unchecked((int)0x80041701), NoText = unchecked((int)0x80041705), LastText = 0x00041709;
+        private const int EndChunks = unchecked((int)0x80041700), NoMoreText = unchecked((int)0x80041701), NoText = unchecked((int)0x80041705), LastText = 0x00041709,
+            EmbeddingUnavailable = unchecked((int)0x80041707), LinkUnavailable = unchecked((int)0x80041708);
         [DllImport("query.dll", EntryPoint = "LoadIFilter", ExactSpelling = true, CharSet = CharSet.Unicode)]
         private static extern int LoadIFilter(string path, nint outer, out nint filter);
         [DllImport("ole32.dll", ExactSpelling = true)]
@@ -426,6 +428,8 @@ internal static class ContentExtract
                     token.ThrowIfCancellationRequested();
                     result = filter.GetChunk(out Chunk chunk);
                     if (result == EndChunks) break;
+                    // An embedded or linked object with no filter of its own is passed over.
+                    if (result is EmbeddingUnavailable or LinkUnavailable) continue;
                     Ensure(result);
                     // Chunks without this flag carry no text and are skipped.
                     if ((chunk.Flags & 1) == 0) continue;

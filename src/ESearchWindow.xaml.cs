@@ -35,7 +35,7 @@ public partial class ESearchWindow : Window
         {
             PromptWindow.ShowNotice(this, "未能准备 E 盘测速快照", error.Message);
             CompareButton.IsEnabled = false;
-            // This catch disposes nothing, so the copy left by a failed build is not deleted here.
+            benchmark.Dispose();
             Close();
         }
         finally { FinishWork(); }

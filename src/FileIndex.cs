@@ -423,7 +423,9 @@ DELETE FROM scan_pending WHERE root=$root;";
         command.CommandText="SELECT generation FROM scan_runs WHERE root=$root";
         return (long?)command.ExecuteScalar();
     }
-    static string MonitoringStatus(long skipped)=>DeskLanguage.Text("索引完成 · 实时监听中","Index complete · Live monitoring");
+    static string MonitoringStatus(long skipped)=>skipped>0
+        ?DeskLanguage.Text($"索引完成 · 跳过 {skipped:N0} 个无权限目录 · 实时监听中",$"Index complete · {skipped:N0} folders skipped (no access) · Live monitoring")
+        :DeskLanguage.Text("索引完成 · 实时监听中","Index complete · Live monitoring");
     internal static void SaveFolderCheckpoint
         (SqliteConnection db,string root,string folder,long processed,int skipped,SqliteTransaction? tx=null){
         using var save=db.CreateCommand();save.Transaction=tx;
@@ -558,7 +560,7 @@ ON CONFLICT(root) DO UPDATE SET journal_id=excluded.journal_id,next_usn=excluded
             map[root]=new(serial,records,actual);
             // Writing stops at the first cache path that succeeds. Later paths are only fallbacks.
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);File.WriteAllText(path,JsonSerializer.Serialize(map));return;
-        }catch(Exception ex)when(ex is IOException or UnauthorizedAccessException or NotSupportedException){DeskLog.Write("估算缓存写入",ex);}}
+        }catch(Exception ex)when(ex is IOException or JsonException or UnauthorizedAccessException or NotSupportedException){DeskLog.Write("估算缓存写入",ex);}}
     }
     long? TryCountEntries(string root,CancellationToken token){
         try{return CountEntries(root,token);}catch(OperationCanceledException)when(token.IsCancellationRequested){return null;}

@@ -141,9 +141,10 @@ internal sealed record IndexLocation(string Folder, string[] Retained)
                 StageDatabase(source, destination, staged);
             }
 
-            // The profile root stays in Retained so that Contains still recognizes old locations,
-            // and the new folder is left out of it.
-            var next = new IndexLocation(folder, Retained.Append(profile)
+            // The profile root and the folder left behind stay in Retained so that Contains still
+            // recognizes old locations and any files that could not be removed there, and the new
+            // folder is left out of it.
+            var next = new IndexLocation(folder, Retained.Append(profile).Append(Folder)
                 .Where(path => !path.Equals(folder, StringComparison.OrdinalIgnoreCase))
                 .Distinct(StringComparer.OrdinalIgnoreCase)
                 .ToArray());

@@ -22,6 +22,8 @@ sealed class RapidOcrProcess : IDisposable
     readonly Process _process;
     readonly Task<string> _errors;
     bool _ready;
+    // Replies still owed for requests whose caller stopped waiting.
+    int _unanswered;
 
     internal RapidOcrProcess()
     {
@@ -90,11 +92,18 @@ sealed class RapidOcrProcess : IDisposable
             // The request is one JSON object on one line. Base64 has no newlines, so the line
             // framing holds.
             var request = JsonSerializer.Serialize(new { image_base64 = Convert.ToBase64String(await readImage(deadline).ConfigureAwait(false)) }, PipeJson);
+            // A page that timed out or was cancelled after its request went out still gets a
+            // reply; those replies are read and dropped first, so this page gets its own.
+            for (; _unanswered > 0; _unanswered--)
+                if (await _process.StandardOutput.ReadLineAsync(deadline).ConfigureAwait(false) is null)
+                    throw await ExitedAsync(deadline).ConfigureAwait(false);
             await _process.StandardInput.WriteLineAsync(request.AsMemory(), deadline).ConfigureAwait(false);
+            _unanswered++;
             await _process.StandardInput.FlushAsync(deadline).ConfigureAwait(false);
             var response = await _process.StandardOutput.ReadLineAsync(deadline).ConfigureAwait(false);
             if (response is null)
                 throw await ExitedAsync(deadline).ConfigureAwait(false);
+            _unanswered--;
 
             using var json = JsonDocument.Parse(response);
             if (json.RootElement.ValueKind != JsonValueKind.Object

@@ -116,41 +116,47 @@ sealed class VideoIndex
     public bool AddRoots(IEnumerable<string> paths)
     {
         if (_readOnly) throw new InvalidOperationException(DeskLanguage.Text("当前为只读模式，激活后可添加视频目录。", "Read-only mode. Activate to add media folders."));
-        var roots = new List<string>(_roots);
-        foreach (var item in paths)
+        // Roots change under the write lock, so a refresh or clear never sees them change.
+        _writeLock.Wait();
+        try
         {
-            // Roots are stored in full form without a trailing separator, so Within and the
-            // case-insensitive comparisons give consistent results.
-            var root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(item));
-            if (IsStoragePath(root)) throw new InvalidDataException(DeskLanguage.Text("不能把索引库目录加入视频索引。", "An index storage folder cannot be added to media indexing."));
-            // Nested roots are merged. A path under an existing root adds nothing, and a new
-            // parent replaces its children, so no file is listed twice.
-            if (!roots.Any(parent => Within(root, parent)))
+            var roots = new List<string>(_roots);
+            foreach (var item in paths)
             {
-                roots.RemoveAll(child => Within(child, root));
-                roots.Add(root);
+                // Roots are stored in full form without a trailing separator, so Within and the
+                // case-insensitive comparisons give consistent results.
+                var root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(item));
+                if (IsStoragePath(root)) throw new InvalidDataException(DeskLanguage.Text("不能把索引库目录加入视频索引。", "An index storage folder cannot be added to media indexing."));
+                // Nested roots are merged. A path under an existing root adds nothing, and a new
+                // parent replaces its children, so no file is listed twice.
+                if (!roots.Any(parent => Within(root, parent)))
+                {
+                    roots.RemoveAll(child => Within(child, root));
+                    roots.Add(root);
+                }
             }
-        }
-        // Returns false without writing when the merged list equals the current one, ignoring
-        // case.
-        if (_roots.SequenceEqual(roots, StringComparer.OrdinalIgnoreCase)) return false;
-        using var db = Open();
-        using var tx = db.BeginTransaction();
-        using var command = db.CreateCommand();
-        command.Transaction = tx;
-        command.CommandText = "DELETE FROM roots";
-        command.ExecuteNonQuery();
-        command.CommandText = "INSERT INTO roots(path) VALUES($path)";
-        var parameter = command.Parameters.Add("$path", SqliteType.Text);
-        foreach (var root in roots)
-        {
-            parameter.Value = root;
+            // Returns false without writing when the merged list equals the current one, ignoring
+            // case.
+            if (_roots.SequenceEqual(roots, StringComparer.OrdinalIgnoreCase)) return false;
+            using var db = Open();
+            using var tx = db.BeginTransaction();
+            using var command = db.CreateCommand();
+            command.Transaction = tx;
+            command.CommandText = "DELETE FROM roots";
             command.ExecuteNonQuery();
+            command.CommandText = "INSERT INTO roots(path) VALUES($path)";
+            var parameter = command.Parameters.Add("$path", SqliteType.Text);
+            foreach (var root in roots)
+            {
+                parameter.Value = root;
+                command.ExecuteNonQuery();
+            }
+            tx.Commit();
+            _roots.Clear();
+            _roots.AddRange(roots);
+            return true;
         }
-        tx.Commit();
-        _roots.Clear();
-        _roots.AddRange(roots);
-        return true;
+        finally { _writeLock.Release(); }
     }
 
     public void ClearRoot(string folder, CancellationToken token)
@@ -446,10 +452,10 @@ sealed class VideoIndex
                     upd.Parameters.AddWithValue("$id", activeFileId);
                     upd.ExecuteNonQuery();
                     IndexSectionsChunkedUnsafe(db, tx, activeFileId, chunks);
-                    // These counters are changed while dbLock is held, so no Interlocked is needed
-                    // here. The reuse path above runs outside the lock and does use it.
+                    // indexed is changed only while dbLock is held. totalBytes is also added to by
+                    // the reuse path above, outside the lock, so it needs Interlocked here too.
                     indexed++;
-                    totalBytes += size;
+                    Interlocked.Add(ref totalBytes, size);
                     fileProgress?.Invoke([new BodyFileProgress(path, BodyFileState.Indexed)]);
                 }
                 else
@@ -480,7 +486,7 @@ sealed class VideoIndex
                     {
                         IndexSectionsChunkedUnsafe(db, tx, newId, chunks);
                         indexed++;
-                        totalBytes += size;
+                        Interlocked.Add(ref totalBytes, size);
                         fileProgress?.Invoke([new BodyFileProgress(path, BodyFileState.Indexed)]);
                     }
                     else
@@ -537,6 +543,7 @@ sealed class VideoIndex
         // anything shorter scans sections directly.
         var wildcardRunes = term.EnumerateRunes().Count();
         var pair = wildcardRunes == 2 ? BodyIndex.ChinesePairs(term).SingleOrDefault() : null;
+        if (_readOnly && !File.Exists(DatabasePath)) return new VideoResults([], clock.Elapsed);
         using var db = Open();
         // The final match is always this case-insensitive substring test. The FTS MATCH only
         // narrows the candidate rows, and the position it returns is 1-based, with 0 meaning

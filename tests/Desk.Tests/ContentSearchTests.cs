@@ -19,7 +19,7 @@ public sealed class ContentSearchTests : IDisposable
     private static string PrintedWords => Path.Combine(AppContext.BaseDirectory, "data", "printed-words.png");
 
     [Fact]
-    public void IndexesTextMarkdownAndWordFilesThenSyncsAChangeAndClearsTheFolder()
+    public async Task IndexesTextMarkdownAndWordFilesThenSyncsAChangeAndClearsTheFolder()
     {
         var notes = Path.Combine(_docs, "notes.txt");
         File.WriteAllText(notes, "The pump room key hangs by the north door.");
@@ -28,12 +28,23 @@ public sealed class ContentSearchTests : IDisposable
         using (var zip = ZipFile.Open(report, ZipArchiveMode.Create))
         using (var writer = new StreamWriter(zip.CreateEntry("word/document.xml").Open()))
             writer.Write("""<w:document xmlns:w="http://schemas.openxmlformats.org/wordprocessingml/2006/main"><w:body><w:p><w:r><w:t>Quarterly boiler audit passed.</w:t></w:r></w:p></w:body></w:document>""");
+        // A web page saved as .doc, with a byte-order mark ahead of its tag.
+        var saved = Path.Combine(_docs, "saved.doc");
+        File.WriteAllText(saved, "<html><body>Fire drill on Friday.</body></html>", new System.Text.UTF8Encoding(true));
 
         Assert.True(_index.AddRoots([_docs]));
-        var build = _index.Refresh(CancellationToken.None);
-        Assert.Equal(3, build.Indexed);
+        // The same roots added while the refresh runs wait for it to finish.
+        Task<bool>? adding = null;
+        var build = _index.Refresh(CancellationToken.None, fileProgress: _ =>
+        {
+            if (adding is not null) return;
+            adding = Task.Run(() => _index.AddRoots([_docs]));
+            Assert.False(adding.Wait(300));
+        });
+        Assert.False(await adding!);
+        Assert.Equal(4, build.Indexed);
         Assert.Empty(build.Issues);
-        foreach (var (phrase, path) in new[] { ("north door", notes), ("valve seven", Path.Combine(_docs, "guide.md")), ("boiler audit", report) })
+        foreach (var (phrase, path) in new[] { ("north door", notes), ("valve seven", Path.Combine(_docs, "guide.md")), ("boiler audit", report), ("fire drill", saved) })
         {
             var hit = Assert.Single(_index.Search(phrase).Hits);
             Assert.Equal(path, hit.Path);
@@ -51,6 +62,7 @@ public sealed class ContentSearchTests : IDisposable
         Assert.Empty(_index.Roots);
         Assert.Empty(_index.Search("boiler audit").Hits);
         Assert.False(_index.HasIndexedFiles());
+        Assert.Empty(new BodyIndex(Path.Combine(_temp, "never"), readOnly: true).Search("boiler audit").Hits);
     }
 
     [Fact]
@@ -72,6 +84,10 @@ public sealed class ContentSearchTests : IDisposable
         var text = string.Join("\n", ocr.ReadSingleFile(PrintedWords, CancellationToken.None).Select(section => section.Text));
         Assert.Contains("Harbour crane inspection", text);
         Assert.Contains("Work order 2741", text);
+        // A page cancelled while the engine reads it leaves no reply behind for the next page.
+        using (var cancel = new CancellationTokenSource(50))
+            try { ocr.ReadSingleFile(PrintedWords, cancel.Token); } catch (OperationCanceledException) { }
+        Assert.Equal("", Assert.Single(ocr.ReadSingleFile(blank, CancellationToken.None)).Text);
 
         var other = Path.Combine(_docs, "notes.txt");
         File.WriteAllText(other, "not an image");
