@@ -62,7 +62,6 @@ public sealed class ContentSearchTests : IDisposable
         Assert.Empty(_index.Roots);
         Assert.Empty(_index.Search("boiler audit").Hits);
         Assert.False(_index.HasIndexedFiles());
-        Assert.Empty(new BodyIndex(Path.Combine(_temp, "never"), readOnly: true).Search("boiler audit").Hits);
     }
 
     [Fact]

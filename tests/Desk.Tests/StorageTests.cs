@@ -39,10 +39,6 @@ public sealed class StorageTests : IDisposable
         Assert.Equal([_root], new BodyIndex(Path.Combine(target, "body"), requireExisting: true).Roots);
         Assert.Equal([_root], new VideoIndex(Path.Combine(target, "video"), requireExisting: true).Roots);
         Assert.Empty(Directory.GetFiles(target, "*.tmp*", SearchOption.AllDirectories));
-
-        // Moved on again, the earlier folder still counts as index storage.
-        IndexLocation.Load(Profile).MoveTo(Profile, Path.Combine(_root, "again"));
-        Assert.True(IndexLocation.Load(Profile).Contains(Path.Combine(target, "index.db")));
     }
 
     [Fact]

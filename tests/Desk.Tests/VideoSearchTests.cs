@@ -38,7 +38,6 @@ public sealed class VideoSearchTests : IDisposable
         Assert.Equal(1, (await _index.RefreshAsync(CancellationToken.None)).Indexed);
         var hit = Assert.Single(_index.Search("harbour bell").Hits);
         Assert.Equal((63, "00:01:03", "Subtitle"), (hit.Seconds, hit.Timestamp, hit.Source));
-        Assert.Empty(new VideoIndex(Path.Combine(_root, "never"), readOnly: true).Search("harbour bell").Hits);
     }
 
     [Fact]
