@@ -12,7 +12,7 @@ using Microsoft.Data.Sqlite;
 
 namespace Zentario.Desk;
 
-/// <summary>§D — user-selected documents only. Writes are serialized under one lock and queries may run concurrently with a reindex.</summary>
+/// <summary>User-selected documents only. Writes are serialized under one lock and queries may run concurrently with a reindex.</summary>
 internal sealed class BodyIndex
 {
     public IReadOnlyList<string> Roots => _roots;
@@ -143,8 +143,8 @@ internal sealed class BodyIndex
             using var clear = db.CreateCommand();
             clear.Transaction = tx; clear.CommandText = "DELETE FROM roots"; clear.ExecuteNonQuery();
             clear.CommandText = "INSERT INTO roots(path) VALUES($path)";
-            var path = clear.Parameters.Add("$path", SqliteType.Text);
-            foreach (var root in next) { path.Value = root; clear.ExecuteNonQuery(); }
+            var pathParameter = clear.Parameters.Add("$path", SqliteType.Text);
+            foreach (var root in next) { pathParameter.Value = root; clear.ExecuteNonQuery(); }
             tx.Commit(); _roots.Clear(); _roots.AddRange(next); return true;
         }
         finally { _writeLock.Release(); }
@@ -385,7 +385,7 @@ internal sealed class BodyIndex
                 end.CommandText = "PRAGMA synchronous=NORMAL; PRAGMA wal_checkpoint(PASSIVE)";
                 // A PASSIVE checkpoint returns busy=0 when it is not blocked. Anything else is
                 // treated as a failure of the refresh.
-                if (end.ExecuteScalar() is not long chkPassive || chkPassive != 0)
+                if (end.ExecuteScalar() is not long busy || busy != 0)
                     throw new IOException(DeskLanguage.Text("无法同步正文索引的临时写入日志。", "Could not checkpoint the content index's write log."));
             }
             return new(changed, reused, removed, skipped, new FileInfo(DatabasePath).Length, timing.Elapsed, issues);
@@ -402,7 +402,7 @@ internal sealed class BodyIndex
         try
         {
             using var db = Open();
-            using (var ct = db.CreateCommand()) { ct.CommandText = "PRAGMA synchronous=OFF; PRAGMA cache_size=-65536; PRAGMA temp_store=MEMORY; PRAGMA mmap_size=268435456;"; ct.ExecuteNonQuery(); }
+            using (var tune = db.CreateCommand()) { tune.CommandText = "PRAGMA synchronous=OFF; PRAGMA cache_size=-65536; PRAGMA temp_store=MEMORY; PRAGMA mmap_size=268435456;"; tune.ExecuteNonQuery(); }
             using var ocrPool = new OcrPool(null, 3);
             // Paths outside every root are ignored, and duplicates differing only in case collapse
             // to one.
@@ -454,13 +454,13 @@ internal sealed class BodyIndex
                 using var tx = db.BeginTransaction();
                 foreach (var id in removals) { Delete(db, tx, id); removedCount++; }
                 using var batchWriter = new BatchWriter(db, tx);
-                foreach (var ext in extractedWork)
+                foreach (var extracted in extractedWork)
                 {
-                    if (ext.Reused) continue;
-                    if (ext.Existed) Delete(db, tx, ext.PreviousId);
-                    if (ext.Issue is not null) failedCount++; else indexedCount++;
-                    var fileId = batchWriter.InsertFile(ext.Path, ext.Size, ext.Modified, ext.Issue);
-                    foreach (var chunk in ext.Chunks) batchWriter.InsertChunk(fileId, chunk.Location, chunk.Body, chunk.Folded, chunk.Tokens);
+                    if (extracted.Reused) continue;
+                    if (extracted.Existed) Delete(db, tx, extracted.PreviousId);
+                    if (extracted.Issue is not null) failedCount++; else indexedCount++;
+                    var fileId = batchWriter.InsertFile(extracted.Path, extracted.Size, extracted.Modified, extracted.Issue);
+                    foreach (var chunk in extracted.Chunks) batchWriter.InsertChunk(fileId, chunk.Location, chunk.Body, chunk.Folded, chunk.Tokens);
                 }
                 tx.Commit();
             }
@@ -490,7 +490,7 @@ internal sealed class BodyIndex
             var isLog = ContentExtract.IsLog(path);
             // Logs are capped at 50 MiB and other files at 32 MiB. Only non-log files also face
             // the 1,000,000-char text cap below.
-            if (size > (isLog ? 52428800L : 33554432L)) throw new InvalidDataException(isLog ? DeskLanguage.Text("日志超过 50 MiB，不收集此文件。", "This log exceeds the 50 MiB limit.") : DeskLanguage.Text("文件超过 32 MiB。", "This file exceeds the 32 MiB limit."));
+            if (size > (isLog ? ContentExtract.MaxLogBytes : ContentExtract.MaxFileBytes)) throw new InvalidDataException(isLog ? DeskLanguage.Text("日志超过 50 MiB，不收集此文件。", "This log exceeds the 50 MiB limit.") : DeskLanguage.Text("文件超过 32 MiB。", "This file exceeds the 32 MiB limit."));
             var extension = Path.GetExtension(path);
             var extracted = new List<ContentSection>(); var characters = 0; var hadContent = false;
             void CollectSections(IEnumerable<ContentSection> sections)
@@ -498,7 +498,7 @@ internal sealed class BodyIndex
                 foreach (var section in sections)
                 {
                     token.ThrowIfCancellationRequested(); characters += section.Text.Length;
-                    if (!isLog && characters > 1000000) throw new InvalidDataException(ContentExtract.TextLimitMessage);
+                    if (!isLog && characters > ContentExtract.MaxCharacters) throw new InvalidDataException(ContentExtract.TextLimitMessage);
                     hadContent |= !string.IsNullOrWhiteSpace(section.Text);
                     var searchable = ContentExtract.SearchableText(section.Text);
                     if (searchable.Length > 0) extracted.Add(section with { Text = searchable });

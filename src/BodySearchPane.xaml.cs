@@ -1,4 +1,3 @@
-using System.Collections;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
@@ -135,7 +134,7 @@ public partial class BodySearchPane : UserControl
         // When an existing index is required, watching starts only if the database file is already
         // present.
         if (_requireExisting && _data is not null &&
-            !System.IO.File.Exists(System.IO.Path.Combine(_data, "body.db"))) return;
+            !File.Exists(Path.Combine(_data, "body.db"))) return;
         EnsureIndex();
     }
 
@@ -290,7 +289,6 @@ public partial class BodySearchPane : UserControl
         int completed = 0;
         int processed = 0;
         var clock = new Stopwatch();
-        Action<IReadOnlyList<BodyFileProgress>>? fileProgress = updates.Enqueue;
         ProgressFiles.ItemsSource = null;
         ProgressSummary.Text = DeskLanguage.Text("正在统计候选文件…", "Counting candidate files…");
         ProgressTab.Visibility = Visibility.Visible;
@@ -354,14 +352,14 @@ public partial class BodySearchPane : UserControl
             {
                 if (_refreshing && !_closing) IndexStatus.Text = message;
             });
-            var started = await Task.Run(() => index.Refresh(_stop.Token, update.Report, ocrUpdate.Report, fileProgress));
+            var build = await Task.Run(() => index.Refresh(_stop.Token, update.Report, ocrUpdate.Report, updates.Enqueue));
             if (_closing) return;
-            Issues.ItemsSource = started.Issues;
-            IssuesTab.Header = DeskLanguage.Text($"未索引（{started.Skipped:N0}）", $"Not Indexed ({started.Skipped:N0})");
+            Issues.ItemsSource = build.Issues;
+            IssuesTab.Header = DeskLanguage.Text($"未索引（{build.Skipped:N0}）", $"Not Indexed ({build.Skipped:N0})");
             IndexStatus.Text = (DeskLanguage.Text(
-                    $"已更新 {started.Indexed:N0} · 未变 {started.Unchanged:N0} · 移除 {started.Removed:N0} · 未索引 {started.Skipped:N0} · 正文库 {DiskSize.Format(started.Bytes)} · {started.Elapsed.TotalSeconds:F2} 秒",
-                    $"Updated: {started.Indexed:N0} · Unchanged: {started.Unchanged:N0} · Removed: {started.Removed:N0} · Not indexed: {started.Skipped:N0} · Index size: {DiskSize.Format(started.Bytes)} · {started.Elapsed.TotalSeconds:F2} s"))
-                + (started.Skipped > started.Issues.Count ? DeskLanguage.Text(" · 仅列前 200 条问题", " · First 200 issues shown") : "");
+                    $"已更新 {build.Indexed:N0} · 未变 {build.Unchanged:N0} · 移除 {build.Removed:N0} · 未索引 {build.Skipped:N0} · 正文库 {DiskSize.Format(build.Bytes)} · {build.Elapsed.TotalSeconds:F2} 秒",
+                    $"Updated: {build.Indexed:N0} · Unchanged: {build.Unchanged:N0} · Removed: {build.Removed:N0} · Not indexed: {build.Skipped:N0} · Index size: {DiskSize.Format(build.Bytes)} · {build.Elapsed.TotalSeconds:F2} s"))
+                + (build.Skipped > build.Issues.Count ? DeskLanguage.Text(" · 仅列前 200 条问题", " · First 200 issues shown") : "");
         }
         catch (OperationCanceledException) when (_closing) { }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException
@@ -658,14 +656,14 @@ public partial class BodySearchPane : UserControl
             // on top of it.
             if (fullSync)
             {
-                var started = await Task.Run(() => index.Refresh(_stop.Token));
+                var build = await Task.Run(() => index.Refresh(_stop.Token));
                 if (_closing) return;
                 _ready = index.HasIndexedFiles();
                 UpdateControls();
-                if ((started.Indexed > 0 || started.Removed > 0) && !_busy && !_searching)
+                if ((build.Indexed > 0 || build.Removed > 0) && !_busy && !_searching)
                     IndexStatus.Text = DeskLanguage.Text(
-                        $"已自动后台同步 {started.Indexed:N0} 个更新 · 移除 {started.Removed:N0} 个",
-                        $"Background sync: {started.Indexed:N0} updated · {started.Removed:N0} removed");
+                        $"已自动后台同步 {build.Indexed:N0} 个更新 · 移除 {build.Removed:N0} 个",
+                        $"Background sync: {build.Indexed:N0} updated · {build.Removed:N0} removed");
                 return;
             }
             var result = await Task.Run(() => index.SyncPaths(batch, _stop.Token));

@@ -186,12 +186,12 @@ internal static class ContentExtract
     {
         // Only fully qualified PATH entries are used, so a relative entry cannot make the lookup
         // depend on the current directory.
-        string? option = Environment.GetEnvironmentVariable("PATH")?.Split(Path.PathSeparator)
+        string? pdftotext = Environment.GetEnvironmentVariable("PATH")?.Split(Path.PathSeparator)
             .Select(part => part.Trim().Trim('"')).Where(Path.IsPathFullyQualified)
             .Select(part => Path.Combine(part, "pdftotext.exe")).FirstOrDefault(File.Exists);
-        return option is null
+        return pdftotext is null
             ? WindowsTextFilter.Read(path, token, allowMissingFilter)
-            : ExtractPdfAsync(option, path, token).GetAwaiter().GetResult();
+            : ExtractPdfAsync(pdftotext, path, token).GetAwaiter().GetResult();
     }
 
     private static async Task<ContentSection[]> ExtractPdfAsync(string executable, string path, CancellationToken token)
@@ -450,7 +450,7 @@ internal static class ContentExtract
                         text.Append(buffer, 0, (int)count);
                         // The limit is checked after appending, so the builder may briefly hold up
                         // to 4,096 characters over the limit before the exception.
-                        if (text.Length > MaxCharacters) throw new InvalidDataException(ContentExtract.TextLimitMessage);
+                        if (text.Length > MaxCharacters) throw new InvalidDataException(TextLimitMessage);
                         if (result == LastText) break;
                     }
                 }

@@ -17,7 +17,7 @@ using BitmapFrame = System.Windows.Media.Imaging.BitmapFrame;
 
 namespace Zentario.Desk;
 
-public partial class OcrRecognitionPane : System.Windows.Controls.UserControl, System.Windows.Markup.IComponentConnector {
+public partial class OcrRecognitionPane : UserControl {
     private CancellationTokenSource? _recognition;
     private readonly bool _sampleOnly;
 
@@ -42,7 +42,7 @@ public partial class OcrRecognitionPane : System.Windows.Controls.UserControl, S
     /// Focus goes to the one button that is visible in the current mode.
     /// </summary>
     internal void FocusInput() => (_sampleOnly ? SampleButton : PasteButton).Focus();
-    private void DragFile(object sender, System.Windows.DragEventArgs e) {
+    private void DragFile(object sender, DragEventArgs e) {
         // The drag is marked handled with no effect by default, so only the accepted case below
         // shows the copy cursor.
         e.Handled = true;
@@ -57,8 +57,8 @@ public partial class OcrRecognitionPane : System.Windows.Controls.UserControl, S
         }
     }
 
-    private void LeaveDropZone(object sender, System.Windows.DragEventArgs e) => DropZone.Tag = null;
-    private async void DropFile(object sender, System.Windows.DragEventArgs e) {
+    private void LeaveDropZone(object sender, DragEventArgs e) => DropZone.Tag = null;
+    private async void DropFile(object sender, DragEventArgs e) {
         DropZone.Tag = null;
         e.Handled = true;
         // The conditions are checked again on drop, since a drop event can arrive without a
@@ -68,28 +68,28 @@ public partial class OcrRecognitionPane : System.Windows.Controls.UserControl, S
         await RecognizeAsync(paths[0]);
     }
 
-    private async void PickFile(object sender, System.Windows.RoutedEventArgs e) {
+    private async void PickFile(object sender, RoutedEventArgs e) {
         if (_sampleOnly) return;
         OpenFileDialog dialog = new() {
             Filter = DeskLanguage.Text("截图和 PDF", "Screenshots and PDFs") + "|*.png;*.jpg;*.jpeg;*.bmp;*.pdf"
         };
-        if (dialog.ShowDialog(System.Windows.Window.GetWindow(this)) == true)
+        if (dialog.ShowDialog(Window.GetWindow(this)) == true)
             await RecognizeAsync(dialog.FileName);
     }
 
-    private async void PasteClicked(object sender, System.Windows.RoutedEventArgs e) => await PasteAsync();
-    internal async System.Threading.Tasks.Task PasteAsync() {
+    private async void PasteClicked(object sender, RoutedEventArgs e) => await PasteAsync();
+    internal async Task PasteAsync() {
         if (_sampleOnly || _recognition != null) return;
         BitmapSource? image;
         // The clipboard image is frozen so the PNG encoding inside Task.Run can read it off the UI
         // thread.
-        try { image = System.Windows.Clipboard.GetImage() is { } clip ? clip.GetCurrentValueAsFrozen() as BitmapSource : null; }
+        try { image = Clipboard.GetImage() is { } clip ? clip.GetCurrentValueAsFrozen() as BitmapSource : null; }
         catch (ExternalException error) { Status.Text = DeskLanguage.Text("无法读取剪贴板：" + error.Message, "Could not read the clipboard: " + error.Message); return; }
         if (image == null) { Status.Text = DeskLanguage.Text("剪贴板中没有图片，请先截图。", "No image on the clipboard. Take a screenshot first."); return; }
         await RecognizeBitmapAsync(image, DeskLanguage.Text("剪贴板截图", "Clipboard screenshot"));
     }
 
-    private async void RecognizeSample(object sender, System.Windows.RoutedEventArgs e) {
+    private async void RecognizeSample(object sender, RoutedEventArgs e) {
         if (_sampleOnly && SamplePreview.Source is BitmapSource image)
             await RecognizeBitmapAsync(image, DeskLanguage.Text("示例截图", "Sample screenshot"));
     }
@@ -98,7 +98,7 @@ public partial class OcrRecognitionPane : System.Windows.Controls.UserControl, S
     /// This lambda runs on the worker thread inside Task.Run. The bitmap is re-encoded as PNG bytes
     /// for the engine.
     /// </summary>
-    private System.Threading.Tasks.Task RecognizeBitmapAsync(BitmapSource image, string name) => RecognizeAsync(name, false, (ocr, token) => {
+    private Task RecognizeBitmapAsync(BitmapSource image, string name) => RecognizeAsync(name, false, (ocr, token) => {
         PngBitmapEncoder encoder = new(); encoder.Frames.Add(BitmapFrame.Create(image));
         using MemoryStream stream = new();
         encoder.Save(stream);
@@ -124,10 +124,10 @@ public partial class OcrRecognitionPane : System.Windows.Controls.UserControl, S
         bitmap.Render(visual); bitmap.Freeze(); return bitmap;
     }
 
-    private System.Threading.Tasks.Task RecognizeAsync(string path) => RecognizeAsync(Path.GetFileName(path),
+    private Task RecognizeAsync(string path) => RecognizeAsync(Path.GetFileName(path),
         Path.GetExtension(path).Equals(".pdf", StringComparison.OrdinalIgnoreCase),
         (ocr, token) => ocr.ReadSingleFile(path, token));
-    private async System.Threading.Tasks.Task RecognizeAsync(string name, bool pdf,
+    private async Task RecognizeAsync(string name, bool pdf,
         Func<OfflineOcr, CancellationToken, IReadOnlyList<ContentSection>> read) {
         // A non-null _recognition is the busy flag that drag, drop and paste check before starting
         // another run.
@@ -142,7 +142,7 @@ public partial class OcrRecognitionPane : System.Windows.Controls.UserControl, S
             if (_recognition == request && !request.IsCancellationRequested) Status.Text = message;
         });
         try {
-            IReadOnlyList<ContentSection> sections = await System.Threading.Tasks.Task.Run(() => {
+            IReadOnlyList<ContentSection> sections = await Task.Run(() => {
                 using OfflineOcr ocr = new(progress.Report);
                 return read(ocr, request.Token);
             }, request.Token);
@@ -204,8 +204,8 @@ internal sealed class OfflineOcr : IDisposable {
         string extension = Path.GetExtension(path);
         bool pdf = extension.Equals(".pdf", StringComparison.OrdinalIgnoreCase);
         if (!pdf && !IsImage(extension)) throw new InvalidDataException(DeskLanguage.Text("请选择 PNG、JPEG、BMP 图片或 PDF。", "Choose a PNG, JPEG, BMP image or PDF."));
-        // 32 MiB is 33,554,432 bytes. The check happens before anything is opened.
-        if (new FileInfo(path).Length > 32L * 1024L * 1024L) throw new InvalidDataException(DeskLanguage.Text("文件超过 32 MiB。", "This file exceeds 32 MiB."));
+        // The size check happens before anything is opened.
+        if (new FileInfo(path).Length > ContentExtract.MaxFileBytes) throw new InvalidDataException(DeskLanguage.Text("文件超过 32 MiB。", "This file exceeds 32 MiB."));
         return pdf ? ReadPdfWithImages(path, [], token) : Read(path, token);
     }
 
@@ -216,9 +216,9 @@ internal sealed class OfflineOcr : IDisposable {
         return [new ContentSection(DeskLanguage.Text("图片 OCR", "Image OCR"), string.Join('\n', lines))];
     }
     private RapidOcrProcess GetEngine() => _engine ??= new RapidOcrProcess();
-    private static async System.Threading.Tasks.Task<IRandomAccessStream> OpenAsync(string path, CancellationToken token) =>
+    private static async Task<IRandomAccessStream> OpenAsync(string path, CancellationToken token) =>
         await (await StorageFile.GetFileFromPathAsync(path).AsTask(token).ConfigureAwait(false)).OpenAsync(FileAccessMode.Read).AsTask(token).ConfigureAwait(false);
-    private async System.Threading.Tasks.Task<IReadOnlyList<ContentSection>> ReadImageAsync(string path, CancellationToken token) {
+    private async Task<IReadOnlyList<ContentSection>> ReadImageAsync(string path, CancellationToken token) {
         _progress?.Invoke(DeskLanguage.Text("正在识别图片 · " + Path.GetFileName(path), "Recognizing image · " + Path.GetFileName(path)));
         string[] lines;
         try {
@@ -239,7 +239,7 @@ internal sealed class OfflineOcr : IDisposable {
     /// frames are inverted first so light captions on them read as dark text. A line found in two
     /// tiles is kept once.
     /// </summary>
-    internal async System.Threading.Tasks.Task<string[]> ReadFrameAsync(IRandomAccessStream frame, CancellationToken token) {
+    internal async Task<string[]> ReadFrameAsync(IRandomAccessStream frame, CancellationToken token) {
         BitmapDecoder decoder = await BitmapDecoder.CreateAsync(frame).AsTask(token).ConfigureAwait(false);
         uint limit = OcrEngine.MaxImageDimension, width = decoder.OrientedPixelWidth, height = decoder.OrientedPixelHeight;
         List<string> lines = [];
@@ -248,7 +248,7 @@ internal sealed class OfflineOcr : IDisposable {
                 lines.AddRange(await RecognizeAsync(decoder, GetEngine(), new BitmapTransform { Bounds = new BitmapBounds { X = x, Y = y, Width = Math.Min(width, limit), Height = Math.Min(height, limit) } }, token, normalizeDark: true).ConfigureAwait(false));
         return lines.Distinct().ToArray();
     }
-    private async System.Threading.Tasks.Task<IReadOnlyList<ContentSection>> ReadPdfAsync(string path, ContentSection[] native, CancellationToken token) {
+    private async Task<IReadOnlyList<ContentSection>> ReadPdfAsync(string path, ContentSection[] native, CancellationToken token) {
         using IRandomAccessStream input = await OpenAsync(path, token).ConfigureAwait(false);
         PdfDocument pdf;
         pdf = await PdfDocument.LoadFromStreamAsync(input).AsTask(token).ConfigureAwait(false);
@@ -297,7 +297,7 @@ internal sealed class OfflineOcr : IDisposable {
     /// All whitespace is removed, including inside the text, not just at the ends.
     /// </summary>
     private static string Normalize(string value) => new string(value.Where(c => !char.IsWhiteSpace(c)).ToArray());
-    private async System.Threading.Tasks.Task<string[]> RecognizeAsync(BitmapDecoder decoder, RapidOcrProcess engine, BitmapTransform transform, CancellationToken token, bool normalizeDark = false) {
+    private async Task<string[]> RecognizeAsync(BitmapDecoder decoder, RapidOcrProcess engine, BitmapTransform transform, CancellationToken token, bool normalizeDark = false) {
             SoftwareBitmap bitmap = await decoder.GetSoftwareBitmapAsync(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Ignore,
             transform, ExifOrientationMode.RespectExifOrientation, ColorManagementMode.DoNotColorManage).AsTask(token).ConfigureAwait(false);
         try {
@@ -307,7 +307,7 @@ internal sealed class OfflineOcr : IDisposable {
                 byte[] pixels = new byte[checked(bitmap.PixelWidth * bitmap.PixelHeight * 4)];
                 Windows.Storage.Streams.Buffer target = new((uint)pixels.Length) { Length = (uint)pixels.Length };
                 bitmap.CopyToBuffer(target);
-                using (Windows.Storage.Streams.DataReader reader = Windows.Storage.Streams.DataReader.FromBuffer(target))
+                using (DataReader reader = DataReader.FromBuffer(target))
                 {
                     reader.ReadBytes(pixels);
                     int dark = 0, samples = 0;
@@ -320,7 +320,7 @@ internal sealed class OfflineOcr : IDisposable {
                     {
                         // Only B, G and R are inverted. The alpha byte at i+3 is left as it is.
                         for (int i = 0; i < pixels.Length; i += 4) { pixels[i] = (byte)(255 - pixels[i]); pixels[i + 1] = (byte)(255 - pixels[i + 1]); pixels[i + 2] = (byte)(255 - pixels[i + 2]); }
-                        using Windows.Storage.Streams.DataWriter writer = new();
+                        using DataWriter writer = new();
                         writer.WriteBytes(pixels);
                         bitmap.CopyFromBuffer(writer.DetachBuffer());
                     }

@@ -79,11 +79,11 @@ sealed class RapidOcrProcess : IDisposable
                 // process.
                 for (var line = 0; line < 32 && !_ready; line++)
                 {
-                    var ready = await _process.StandardOutput.ReadLineAsync(deadline).ConfigureAwait(false);
+                    var startupLine = await _process.StandardOutput.ReadLineAsync(deadline).ConfigureAwait(false);
                     // A null line means stdout closed, so the process has exited.
-                    if (ready is null)
+                    if (startupLine is null)
                         throw await ExitedAsync(deadline).ConfigureAwait(false);
-                    _ready = ready.Trim().Equals("OCR init completed.", StringComparison.Ordinal);
+                    _ready = startupLine.Trim().Equals("OCR init completed.", StringComparison.Ordinal);
                 }
                 if (!_ready)
                     throw new InvalidDataException(DeskLanguage.Text("本地 OCR 引擎未完成初始化。", "The local OCR engine did not initialize."));
