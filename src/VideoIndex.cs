@@ -541,8 +541,8 @@ sealed class VideoIndex
         // Runes are counted, not chars, so a surrogate pair counts once when choosing the index.
         // Three or more runes use the trigram table, exactly two use pairs (if they form one), and
         // anything shorter scans sections directly.
-        var wildcardRunes = term.EnumerateRunes().Count();
-        var pair = wildcardRunes == 2 ? BodyIndex.ChinesePairs(term).SingleOrDefault() : null;
+        var runeCount = term.EnumerateRunes().Count();
+        var pair = runeCount == 2 ? BodyIndex.ChinesePairs(term).SingleOrDefault() : null;
         if (_readOnly && !File.Exists(DatabasePath)) return new VideoResults([], clock.Elapsed);
         using var db = Open();
         // The final match is always this case-insensitive substring test. The FTS MATCH only
@@ -551,8 +551,8 @@ sealed class VideoIndex
         db.CreateFunction<string, string, int>("find_position", (body, query) => body.IndexOf(query, StringComparison.OrdinalIgnoreCase) + 1, isDeterministic: true);
         if (_isFileExcluded is not null) db.CreateFunction<string, bool>("is_excluded_file", _isFileExcluded);
         using var command = db.CreateCommand();
-        string from = wildcardRunes >= 3 ? "triples JOIN sections s ON s.id=triples.rowid" : pair is not null ? "pairs JOIN sections s ON s.id=pairs.rowid" : "sections s";
-        string match = wildcardRunes >= 3 ? "AND triples MATCH $match" : pair is not null ? "AND pairs MATCH $match" : "";
+        string from = runeCount >= 3 ? "triples JOIN sections s ON s.id=triples.rowid" : pair is not null ? "pairs JOIN sections s ON s.id=pairs.rowid" : "sections s";
+        string match = runeCount >= 3 ? "AND triples MATCH $match" : pair is not null ? "AND pairs MATCH $match" : "";
         string excludedFile = _isFileExcluded is null ? "" : "AND NOT is_excluded_file(f.path)";
         command.CommandText = $"""
             SELECT f.path,s.seconds,s.source,s.body,find_position(s.body,$query),f.bytes,f.modified,f.duration_seconds
@@ -571,11 +571,11 @@ sealed class VideoIndex
         while (reader.Read())
         {
             var body = reader.GetString(3);
-            var start0 = reader.GetInt32(4) - 1;
+            var found = reader.GetInt32(4) - 1;
             // The snippet shows up to 45 chars before the hit and 85 after it, then moves out so a
             // surrogate pair is not split.
-            var start = Math.Max(0, start0 - 45);
-            var end = Math.Min(body.Length, start0 + term.Length + 85);
+            var start = Math.Max(0, found - 45);
+            var end = Math.Min(body.Length, found + term.Length + 85);
             if (char.IsLowSurrogate(body[start])) start--;
             if (end < body.Length && char.IsHighSurrogate(body[end - 1])) end++;
             var source = (start > 0 ? "…" : "") + body[start..end].Replace('\r', ' ').Replace('\n', ' ').Replace('\t', ' ') + (end < body.Length ? "…" : "");
@@ -680,7 +680,7 @@ sealed class VideoIndex
         }
     }
 
-    internal static void IndexSectionsChunkedUnsafe(SqliteConnection conn, SqliteTransaction tx, long fId, List<(int Seconds, string Source, string Body, string FoldedBody, string Pair)> items)
+    internal static void IndexSectionsChunkedUnsafe(SqliteConnection conn, SqliteTransaction tx, long fileId, List<(int Seconds, string Source, string Body, string FoldedBody, string Pair)> items)
     {
         // Each section gets its rowid from last_insert_rowid, and the same id keys its triples and
         // pairs rows. A chunk with no Chinese pairs gets no pairs row.
@@ -711,7 +711,7 @@ sealed class VideoIndex
 
         foreach (var it in items)
         {
-            pFile.Value = fId; pSec.Value = it.Seconds; pSrc.Value = it.Source; pBody.Value = it.Body;
+            pFile.Value = fileId; pSec.Value = it.Seconds; pSrc.Value = it.Source; pBody.Value = it.Body;
             ins.ExecuteNonQuery();
             var newId = (long)rid.ExecuteScalar()!;
             pTripId.Value = newId; pTripBody.Value = it.FoldedBody; insTrip.ExecuteNonQuery();

@@ -11,7 +11,7 @@ namespace Zentario.Desk;
 public partial class VideoPlayerWindow : Window
 {
     private readonly WebMediaSurface _player;
-    private readonly System.Collections.Generic.IReadOnlyList<VideoHit> _sameFileHits;
+    private readonly IReadOnlyList<VideoHit> _sameFileHits;
     private static readonly double[] Speeds = [1.0, 1.25, 1.5, 2.0];
 
     private VideoHit _currentHit;
@@ -21,7 +21,7 @@ public partial class VideoPlayerWindow : Window
     private bool _isDragging;
     private bool _aspectFitted;
 
-    internal VideoPlayerWindow(VideoHit currentHit, System.Collections.Generic.IReadOnlyList<VideoHit> sameFileHits, string? webProfile = null)
+    internal VideoPlayerWindow(VideoHit currentHit, IReadOnlyList<VideoHit> sameFileHits, string? webProfile = null)
     {
         InitializeComponent();
 
@@ -141,20 +141,20 @@ public partial class VideoPlayerWindow : Window
         // Maximized or minimized windows keep their size; resizing them would fight the user's
         // choice.
         if (WindowState != WindowState.Normal) return;
-        var ratio = _player.NaturalVideoWidth;
-        var ratioH = _player.NaturalVideoHeight;
-        if (ratio <= 0 || ratioH <= 0) return;
+        var videoWidth = _player.NaturalVideoWidth;
+        var videoHeight = _player.NaturalVideoHeight;
+        if (videoWidth <= 0 || videoHeight <= 0) return;
 
         var chromeWidth = Math.Max(0, ActualWidth - VideoHost.ActualWidth);
         var chromeHeight = Math.Max(0, ActualHeight - VideoHost.ActualHeight);
         var work = SystemParameters.WorkArea;
         var maxVideoW = Math.Max(480, work.Width * 0.86 - chromeWidth);
         var maxVideoH = Math.Max(320, work.Height * 0.86 - chromeHeight);
-        var aspect = (double)ratio / ratioH;
+        var aspect = (double)videoWidth / videoHeight;
 
         // Landscape starts at up to 1080 wide, portrait at up to 640, then height is capped and
         // width recomputed so the aspect holds.
-        var targetW = ratio >= ratioH ? Math.Min(maxVideoW, 1080) : Math.Min(maxVideoW, 640);
+        var targetW = videoWidth >= videoHeight ? Math.Min(maxVideoW, 1080) : Math.Min(maxVideoW, 640);
         var targetH = targetW / aspect;
         if (targetH > maxVideoH)
         {
@@ -272,7 +272,7 @@ public partial class VideoPlayerWindow : Window
         JumpToSeconds(TimelineSlider.Value);
     }
 
-    private void TimelineClicked(object sender, System.Windows.Input.MouseButtonEventArgs e)
+    private void TimelineClicked(object sender, MouseButtonEventArgs e)
     {
         // A click with IsMoveToPointEnabled moves the value first, so this seeks to the clicked
         // point; during a drag DragCompleted does the seek, avoiding a second one.
@@ -309,7 +309,7 @@ public partial class VideoPlayerWindow : Window
                 UseShellExecute = true
             });
         }
-        catch (System.Exception ex) when (ex is Win32Exception or InvalidOperationException)
+        catch (Exception ex) when (ex is Win32Exception or InvalidOperationException)
         {
             PromptWindow.ShowWarning(this, DeskLanguage.Text("无法打开目录", "Could not open folder"), ex.Message);
         }
@@ -365,7 +365,7 @@ public partial class VideoPlayerWindow : Window
         }
     }
 
-    private void WindowClosed(object sender, System.EventArgs e)
+    private void WindowClosed(object sender, EventArgs e)
     {
         // Releases the web surface when the window closes.
         _player.Dispose();

@@ -299,15 +299,15 @@ public partial class VideoSearchPane : UserControl
             {
                 if (_refreshing && !_closing) IndexStatus.Text = message;
             });
-            var started = await Task.Run(() => index.RefreshAsync(_stop.Token, update.Report, ocrUpdate.Report,
+            var build = await Task.Run(() => index.RefreshAsync(_stop.Token, update.Report, ocrUpdate.Report,
                 updates.Enqueue, value => percent = value, index.GetScanPrecisionLevel()));
             if (_closing) return;
-            Issues.ItemsSource = started.Issues;
-            IssuesTab.Header = DeskLanguage.Text($"未索引（{started.Skipped:N0}）", $"Not Indexed ({started.Skipped:N0})");
+            Issues.ItemsSource = build.Issues;
+            IssuesTab.Header = DeskLanguage.Text($"未索引（{build.Skipped:N0}）", $"Not Indexed ({build.Skipped:N0})");
             IndexStatus.Text = (DeskLanguage.Text(
-                    $"已更新 {started.Indexed:N0} · 未变 {started.Unchanged:N0} · 移除 {started.Removed:N0} · 未索引 {started.Skipped:N0} · {started.Elapsed.TotalSeconds:F2} 秒",
-                    $"Updated: {started.Indexed:N0} · Unchanged: {started.Unchanged:N0} · Removed: {started.Removed:N0} · Not indexed: {started.Skipped:N0} · {started.Elapsed.TotalSeconds:F2} s"))
-                + (started.Skipped > started.Issues.Count ? DeskLanguage.Text(" · 仅列前 200 条问题", " · First 200 issues shown") : "");
+                    $"已更新 {build.Indexed:N0} · 未变 {build.Unchanged:N0} · 移除 {build.Removed:N0} · 未索引 {build.Skipped:N0} · {build.Elapsed.TotalSeconds:F2} 秒",
+                    $"Updated: {build.Indexed:N0} · Unchanged: {build.Unchanged:N0} · Removed: {build.Removed:N0} · Not indexed: {build.Skipped:N0} · {build.Elapsed.TotalSeconds:F2} s"))
+                + (build.Skipped > build.Issues.Count ? DeskLanguage.Text(" · 仅列前 200 条问题", " · First 200 issues shown") : "");
         }
         catch (OperationCanceledException) when (_closing) { }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException
@@ -348,7 +348,7 @@ public partial class VideoSearchPane : UserControl
     {
         _debounce.Stop();
         if (!CanSearch || _index is not { } index || Query.Text.Trim().Length == 0) return;
-        // A running search only flags a rerun, and only when the query changed after it started.
+        // A running search only flags a rerun, and only when the query changed after it build.
         if (_searching) { _searchPending = _activeQueryVersion != _queryVersion; return; }
         _searching = true; UpdateControls();
         try
