@@ -17,7 +17,7 @@ using Microsoft.Data.Sqlite;
 namespace Zentario.Desk;
 
 sealed partial class FileIndex : IDisposable {
-    static readonly TimeSpan RepairRetryInterval = TimeSpan.FromMinutes(15);
+    static readonly TimeSpan RepairRetryInterval = TimeSpan.FromMinutes(RepairRetryMinutes);
     static readonly TimeSpan FullRepairInterval = TimeSpan.FromHours(6);
     const string ScheduledCheck = "监听期间定期补查";
     const string ScheduledRetry = "定期补查重试";
@@ -155,8 +155,8 @@ END;";
             db.Open();ImportScope(db,source,root,token);using var checkpoint=db.CreateCommand();
             // The TRUNCATE checkpoint returns 0 in its first column only when it was not blocked,
             // so any other result means the WAL could not be folded back into the main file.
-            checkpoint.CommandText="PRAGMA wal_checkpoint(TRUNCATE)";var result=checkpoint.ExecuteScalar();
-            if(result is not (long and 0))throw new IOException("E 盘记录已导入，但未能回收独立库的临时写入日志。请重新打开应用。");
+            checkpoint.CommandText="PRAGMA wal_checkpoint(TRUNCATE)";
+            if(checkpoint.ExecuteScalar() is not (long and 0))throw new IOException("E 盘记录已导入，但未能回收独立库的临时写入日志。请重新打开应用。");
         }
     }
     /// <summary>
@@ -584,8 +584,8 @@ ON CONFLICT(root) DO UPDATE SET journal_id=excluded.journal_id,next_usn=excluded
         }
         return count;
     }
-    (long BaselineGeneration,bool BaselineResumed,long SkippedCoverage,NtfsJournal.Position? ChangeJournal,
-        Reconciliation? StartedReason) OpenScan(
+    (long Generation,bool Resumed,long SkippedCoverage,NtfsJournal.Position? Anchor,
+        Reconciliation? Started) OpenScan(
         SqliteConnection db,string root,NtfsJournal.Position? current,string? reason,bool discardJournalPosition){
         using var command=db.CreateCommand();command.Parameters.AddWithValue("$root",root);
         command.CommandText="SELECT generation FROM scan_runs WHERE root=$root";
@@ -762,13 +762,13 @@ INSERT INTO journal_coverage(root,skipped) VALUES($root,$skipped)
     IEnumerable<IndexedItem> EnumerateFolder(string folder,CancellationToken token,Action skipped){
         IEnumerator<IndexedItem>? paths;
         try{
-            var pending=new FileSystemEnumerable<IndexedItem>(folder,
+            var entries=new FileSystemEnumerable<IndexedItem>(folder,
                 static(ref FileSystemEntry entry)=>new IndexedItem(entry.FileName.ToString(),entry.ToFullPath(),entry.IsDirectory,
                     entry.IsDirectory?0:entry.Length,entry.LastWriteTimeUtc.ToUnixTimeSeconds(),0,1),
                 new(){AttributesToSkip=FileAttributes.ReparsePoint,IgnoreInaccessible=false,BufferSize=65536}){
                 ShouldIncludePredicate=(ref FileSystemEntry entry)=>{token.ThrowIfCancellationRequested();return IncludeEntry(ref entry);}
             };
-            paths=pending.GetEnumerator();
+            paths=entries.GetEnumerator();
         }catch(UnauthorizedAccessException){skipped();yield break;}
         catch(DirectoryNotFoundException){skipped();yield break;}
         // MoveNext turns access errors in the middle of a folder into a skipped folder, so one bad
@@ -888,8 +888,7 @@ ORDER BY bytes DESC LIMIT 50":"SELECT name,path,is_dir,bytes,modified,added FROM
         try {
             Directory.CreateDirectory(logDir);
             var reportPath = Path.Combine(logDir, "index-benchmark-report.md");
-            bool fileExists = File.Exists(reportPath);
-            bool isNewFile = !fileExists || new FileInfo(reportPath).Length == 0;
+            bool isNewFile = !File.Exists(reportPath) || new FileInfo(reportPath).Length == 0;
             var utf8NoBom = new UTF8Encoding(false);
             var rpmText = !profile.IsSsd && profile.SpindleRpm != null ? $"{profile.SpindleRpm.Value} RPM" : !profile.IsSsd ? "Unknown" : "N/A (SSD)";
             var elapsedText = elapsedSeconds >= 60

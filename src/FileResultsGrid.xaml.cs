@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using Clipboard = System.Windows.Clipboard;
 
 namespace Zentario.Desk;
 
@@ -26,7 +25,7 @@ public partial class FileResultsGrid : DataGrid
     {
         // Only plain files reach the deletion request; folders, group rows and buttons bound to
         // anything else are ignored and the click keeps routing.
-        if (sender is not System.Windows.Controls.Button { DataContext: IndexedItem { IsDirectory: false, IsGroup: false } item })
+        if (sender is not Button { DataContext: IndexedItem { IsDirectory: false, IsGroup: false } item })
         {
             return;
         }
@@ -85,7 +84,7 @@ public partial class FileResultsGrid : DataGrid
         return null;
     }
 
-    private void ResultKey(object sender, System.Windows.Input.KeyEventArgs e)
+    private void ResultKey(object sender, KeyEventArgs e)
     {
         if (e.Key != Key.Enter)
         {
@@ -140,9 +139,9 @@ public partial class FileResultsGrid : DataGrid
         // cover elements such as text runs that are not visuals.
         for (var current = element;
             current is not null and not DataGridRow;
-            current = current is Visual ? System.Windows.Media.VisualTreeHelper.GetParent(current) : LogicalTreeHelper.GetParent(current))
+            current = current is Visual ? VisualTreeHelper.GetParent(current) : LogicalTreeHelper.GetParent(current))
         {
-            if (current is System.Windows.Controls.Button)
+            if (current is Button)
             {
                 return true;
             }
@@ -153,7 +152,7 @@ public partial class FileResultsGrid : DataGrid
 
     private void OpenFileClicked(object sender, RoutedEventArgs e)
     {
-        if (sender is not System.Windows.Controls.Button { DataContext: IndexedItem { IsDirectory: false } item })
+        if (sender is not Button { DataContext: IndexedItem { IsDirectory: false } item })
         {
             return;
         }
