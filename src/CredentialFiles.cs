@@ -104,7 +104,7 @@ internal static class CredentialFiles
   Span<byte> raw = stackalloc byte[HeaderSize + 4]; source.ReadExactly(raw);
   if (!raw[..8].SequenceEqual("PAPFILE1"u8)) throw new InvalidDataException(DeskLanguage.Text("不是文件加密支持的 .enc 文件。", "This .enc format is not supported."));
   ulong size = BinaryPrimitives.ReadUInt64BigEndian(raw[32..]);
-  int metadataSize = BinaryPrimitives.ReadInt32BigEndian(raw[40..]);
+  int metadataSize = BinaryPrimitives.ReadInt32BigEndian(raw[HeaderSize..]);
   // The metadata must hold more than a tag and at most 4,096 bytes of ciphertext. This bounds the
   // allocation before authentication.
   if (size > MaxSize || metadataSize <= TagSize || metadataSize > MaxMetadata + TagSize) throw new InvalidDataException(DeskLanguage.Text("加密文件的大小信息无效或超出上限。", "The encrypted file's size information is invalid or exceeds the limit."));

@@ -13,14 +13,14 @@ public partial class CredentialFilesPane : System.Windows.Controls.UserControl
 {
 	private sealed record FileRow(string Path, string Result);
 	private readonly ObservableCollection<FileRow> _files = new();
-	private System.Threading.CancellationTokenSource? _operation;
+	private CancellationTokenSource? _operation;
 	private DemoWorkspace? _demo;
 	private bool _decryptOnly;
 
 	public CredentialFilesPane()
 	{
 		InitializeComponent();
-		((System.Windows.Controls.ItemsControl)FileList).ItemsSource = _files;
+		FileList.ItemsSource = _files;
 		UpdateActionHighlight(false);
 	}
 
@@ -90,7 +90,7 @@ public partial class CredentialFilesPane : System.Windows.Controls.UserControl
 			Filter = DeskLanguage.Text("所有文件 (*.*)|*.*", "All files (*.*)|*.*")
 		};
 		if (_demo is not null) dialog.InitialDirectory = _demo.Files;
-		if (dialog.ShowDialog(System.Windows.Window.GetWindow(this)) == true)
+		if (dialog.ShowDialog(Window.GetWindow(this)) == true)
 			AddFiles(dialog.FileNames);
 	}
 
@@ -187,10 +187,10 @@ public partial class CredentialFilesPane : System.Windows.Controls.UserControl
 		// The passphrase lives only in a local for the run, so the box is empty while files are
 		// processed.
 		Passphrase.Clear();
-		using System.Threading.CancellationTokenSource operation = new();
+		using CancellationTokenSource operation = new();
 		_operation = operation;
 		SetBusy(true);
-		System.Threading.CancellationToken token = operation.Token;
+		CancellationToken token = operation.Token;
 		// Taken once per batch, so every file in one run gets the same date even if the run
 		// crosses midnight.
 		DateOnly batchDate = DateOnly.FromDateTime(DateTime.Today);

@@ -24,12 +24,12 @@ internal sealed class PasswordVault : IDisposable
         Stored? stored;
         try { stored = JsonSerializer.Deserialize<Stored>(File.ReadAllBytes(path)); }
         catch (JsonException error) { throw new InvalidDataException(DeskLanguage.Text("密码库格式无效。", "The vault format is invalid."), error); }
-        bool typed = stored is { Version: 1 or 2 } and
+        bool wellFormed = stored is { Version: 1 or 2 } and
             { Salt.Length: 16, Entries: not null } and { Check.Length: 28 };
         // A Secret shorter than 28 bytes cannot hold the 12-byte nonce and 16-byte tag. Version 2
         // rows may carry the account as plaintext or as a cipher of at least 28 bytes, but not
         // neither. Duplicate ids are rejected because edits find an entry by its id.
-        if (!typed || stored!.Entries.Any(e => e is null || e.Purpose is null ||
+        if (!wellFormed || stored!.Entries.Any(e => e is null || e.Purpose is null ||
             e.Notes is null || e.Secret is null || e.Secret.Length < 28 ||
             (stored.Version == 1 ? e.Account is null : (e.Account is null && (e.AccountCipher is null || e.AccountCipher.Length < 28)))) ||
             stored.Entries.Select(e => e.Id).Distinct().Count() != stored.Entries.Length)

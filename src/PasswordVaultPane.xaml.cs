@@ -143,7 +143,7 @@ public partial class PasswordVaultPane : UserControl
             : _create && _readOnly
                 ? DeskLanguage.Text("试用期已结束，当前为只读模式，不能新建密码库；激活永久版后可新建或写入。", "Trial ended. Read-only mode does not allow creating a new vault; activate a permanent license to write.")
             : _create
-            ? DeskLanguage.Text($"此位置没有密码库。可恢复已有备份，或设置至少 {8} 个字符的主口令来创建新库。", $"There is no vault at this location. Restore a backup or choose a master passphrase of at least {8} characters to create one.")
+            ? DeskLanguage.Text($"此位置没有密码库。可恢复已有备份，或设置至少 {PasswordVault.MinPassphraseLength} 个字符的主口令来创建新库。", $"There is no vault at this location. Restore a backup or choose a master passphrase of at least {PasswordVault.MinPassphraseLength} characters to create one.")
             : _readOnly
                 ? DeskLanguage.Text("当前为只读模式 · 可输入主口令解锁并查看、复制已有密码。", "Read-only mode · Unlock with your master passphrase to view and copy saved passwords.")
             : DeskLanguage.Text("输入主口令解锁。离开此页或退出应用会锁定。", "Enter your master passphrase. The vault locks when you leave this page or exit.");

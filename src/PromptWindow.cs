@@ -32,7 +32,7 @@ public partial class PromptWindow : Window
         if (owner is { })
             Owner = owner;
         else
-            WindowStartupLocation = System.Windows.WindowStartupLocation.CenterScreen;
+            WindowStartupLocation = WindowStartupLocation.CenterScreen;
         Title = title;
         Subtitle.Text = subtitle;
     }

@@ -14,7 +14,7 @@ internal sealed class VaultLocation
 
     // Every vault folder this process has loaded or moved to. Scans read it from worker threads,
     // so the array is replaced, never changed in place.
-    private static string[] _private = [];
+    private static string[] _privateFolders = [];
     private static readonly object Gate = new();
 
     private VaultLocation(string filePath, bool isCustom)
@@ -114,7 +114,7 @@ internal sealed class VaultLocation
 
     internal static bool IsPrivatePath(string path)
     {
-        foreach (var folder in Volatile.Read(ref _private))
+        foreach (var folder in Volatile.Read(ref _privateFolders))
         {
             if (IndexLocation.Under(path, folder))
             {
@@ -130,9 +130,9 @@ internal sealed class VaultLocation
         var folder = Path.GetDirectoryName(location.FilePath)!;
         lock (Gate)
         {
-            if (!_private.Contains(folder, StringComparer.OrdinalIgnoreCase))
+            if (!_privateFolders.Contains(folder, StringComparer.OrdinalIgnoreCase))
             {
-                Volatile.Write(ref _private, [.. _private, folder]);
+                Volatile.Write(ref _privateFolders, [.. _privateFolders, folder]);
             }
         }
 
