@@ -165,30 +165,30 @@ internal sealed record IndexLocation(string Folder, string[] Retained)
             }
         }
 
-        var retained = new List<string>();
+        var failures = new List<string>();
         foreach (var (source, _) in sources)
         {
             // Side files are removed only after the main file is gone, so a database whose main
             // file is kept is never left without its journal or log.
-            if (StorageMove.RemoveFile(source, retained))
+            if (StorageMove.RemoveFile(source, failures))
             {
-                foreach (var text in DatabaseFiles(source).Skip(1))
+                foreach (var sideFile in DatabaseFiles(source).Skip(1))
                 {
-                    StorageMove.RemoveFile(text, retained);
+                    StorageMove.RemoveFile(sideFile, failures);
                 }
             }
         }
 
         // Remove folders only when empty.
-        StorageMove.RemoveEmptyFolder(oldBody, retained);
-        StorageMove.RemoveEmptyFolder(oldVideo, retained);
+        StorageMove.RemoveEmptyFolder(oldBody, failures);
+        StorageMove.RemoveEmptyFolder(oldVideo, failures);
         // The profile root is never removed, even when it is empty.
         if (!Folder.Equals(profile, StringComparison.OrdinalIgnoreCase))
         {
-            StorageMove.RemoveEmptyFolder(Folder, retained);
+            StorageMove.RemoveEmptyFolder(Folder, failures);
         }
 
-        return retained;
+        return failures;
     }
 
     /// <summary>
@@ -246,17 +246,17 @@ internal sealed record IndexLocation(string Folder, string[] Retained)
         using var output = Open(destination, SqliteOpenMode.ReadWrite);
         // The online backup gives a consistent snapshot even while the source has an open log.
         input.BackupDatabase(output);
-        using var checkpoint = output.CreateCommand();
+        using var command = output.CreateCommand();
         // Demand a standalone file: the journal mode must switch to DELETE.
-        checkpoint.CommandText = "PRAGMA journal_mode=DELETE";
-        if (!string.Equals(checkpoint.ExecuteScalar() as string, "delete", StringComparison.OrdinalIgnoreCase))
+        command.CommandText = "PRAGMA journal_mode=DELETE";
+        if (!string.Equals(command.ExecuteScalar() as string, "delete", StringComparison.OrdinalIgnoreCase))
         {
             throw new IOException(DeskLanguage.Text("无法将目标索引保存为独立文件：" + destination, "Could not save the destination index as a standalone file: " + destination));
         }
 
-        checkpoint.CommandText = "PRAGMA quick_check";
+        command.CommandText = "PRAGMA quick_check";
         // Exactly one row with the single value 'ok'.
-        using var result = checkpoint.ExecuteReader();
+        using var result = command.ExecuteReader();
         if (!result.Read() || result.GetString(0) != "ok" || result.Read())
         {
             throw new InvalidDataException(DeskLanguage.Text("复制的索引未通过完整性检查：" + destination, "The copied index failed its integrity check: " + destination));

@@ -68,11 +68,11 @@ internal static class StorageMove
 
     internal static void Commit(string settingsPath, Action<Stream> write, IReadOnlyList<(string Staging, string File)> staged)
     {
-        var settings = TemporaryName(settingsPath);
+        var temporarySettings = TemporaryName(settingsPath);
         var renamed = new List<string>();
         try
         {
-            using (var stream = new FileStream(settings, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+            using (var stream = new FileStream(temporarySettings, FileMode.CreateNew, FileAccess.Write, FileShare.None))
             {
                 write(stream);
                 stream.Flush(true);
@@ -88,7 +88,7 @@ internal static class StorageMove
 
             // Replacing the settings file is the switch itself; until it succeeds the old
             // location stays in use.
-            File.Move(settings, settingsPath, true);
+            File.Move(temporarySettings, settingsPath, true);
         }
         catch
         {
@@ -98,7 +98,7 @@ internal static class StorageMove
                 CleanTemporaryFile(file);
             }
 
-            CleanTemporaryFile(settings);
+            CleanTemporaryFile(temporarySettings);
             throw;
         }
     }
