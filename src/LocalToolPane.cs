@@ -152,9 +152,8 @@ internal sealed class LocalToolPane : Grid, IDisposable
                                         printStyle = document.createElement("link");
                                         printStyle.rel = "stylesheet";
                                         printStyle.href = styleUrl;
-                                        const prevCleanup = cleanup;
                                         const revokeAndClean = () => {
-                                            prevCleanup();
+                                            cleanup();
                                             try { URL.revokeObjectURL(styleUrl); } catch {}
                                         };
                                         printHost = document.createElement("div");
