@@ -233,7 +233,7 @@ public partial class MainWindow
          button.Foreground = button.Uid == page ? Brushes.White : new SolidColorBrush(Color.FromRgb(29, 78, 216));
       }
       // These pages have no file query, so bumping the version drops any in-flight file results.
-      if (about || ocr || passwords || credentials) { _queryVersion++; ; if (passwords) Passwords.EnterPage(); if (ocr) EnsureOcrPane().FocusInput(); return; }
+      if (about || ocr || passwords || credentials) { _queryVersion++; if (passwords) Passwords.EnterPage(); if (ocr) EnsureOcrPane().FocusInput(); return; }
       if (localTool is not null)
       {
          _queryVersion++;
@@ -503,9 +503,9 @@ public partial class MainWindow
             : scan.Processed >= total ? "已达到原估算总量，继续扫描" : "正在估算剩余时间";
          return $"{scan.Phase} · 约 {(int)known}% · 已可搜索 {scan.Processed:N0} 项 / 约 {total:N0} 项 · {eta}";
       }
-      string stillCounting = scan.Counting ? " · 正在统计总量，随后显示百分比"
+      string estimateNote = scan.Counting ? " · 正在统计总量，随后显示百分比"
          : scan.Phase != "正在完成索引" && scan.EstimatedTotal is null ? " · 暂无法估时" : "";
-      return $"{scan.Phase} · 已可搜索 {scan.Processed:N0} 项{stillCounting} · 已用 {time}";
+      return $"{scan.Phase} · 已可搜索 {scan.Processed:N0} 项{estimateNote} · 已用 {time}";
    }
 
    private static string DescribeRemaining(TimeSpan remaining)

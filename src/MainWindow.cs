@@ -231,10 +231,9 @@ public partial class MainWindow : Window
             bool readOnlyIndex = _access is { CanWriteIndex: false };
             (IndexLocation location, FileIndex index, long since) = await Task.Run(() =>
             {
-               IndexLocation loaded = demo is null && !_eCompact
+               IndexLocation startupLocation = demo is null && !_eCompact
                   ? IndexLocation.Load(data)
                   : new IndexLocation(data, []);
-               IndexLocation startupLocation = loaded;
                // Missing or unparsable seen file means everything counts as new since time zero.
                long startupSince = File.Exists(_seenFile) &&
                   long.TryParse(File.ReadAllText(_seenFile), out long parsed)
