@@ -76,7 +76,7 @@ internal sealed class LocalToolPane : Grid, IDisposable
             {
                 // Top-level navigation may only reach this pane's own entry page on the local
                 // host. In-page links to other tools are cancelled.
-                if (!TryLocalUri(e.Uri, out var uri) || !IsEntry(uri.AbsolutePath)) e.Cancel = true;
+                if (!TryLocalUri(e.Uri, Host, out var uri) || !IsEntry(uri.AbsolutePath)) e.Cancel = true;
             };
             // Every request goes through ServeResource, so nothing is fetched from the network.
             core.AddWebResourceRequestedFilter("*", CoreWebView2WebResourceContext.All, CoreWebView2WebResourceRequestSourceKinds.All);
@@ -237,7 +237,7 @@ internal sealed class LocalToolPane : Grid, IDisposable
         // already running, the sender is this pane's entry page on the local host, and the message
         // is exactly the JSON string "choose-metadata-folder".
         if (_disposed || _choosingMetadataFolder
-            || !TryLocalUri(message.Source, out var uri) || !IsEntry(uri.AbsolutePath)
+            || !TryLocalUri(message.Source, Host, out var uri) || !IsEntry(uri.AbsolutePath)
             || message.WebMessageAsJson != "\"choose-metadata-folder\"") return;
 
         _choosingMetadataFolder = true;
@@ -385,9 +385,9 @@ internal sealed class LocalToolPane : Grid, IDisposable
             """;
     }
 
-    private static bool TryLocalUri(string address, out Uri uri) =>
+    internal static bool TryLocalUri(string address, string host, out Uri uri) =>
         Uri.TryCreate(address, UriKind.Absolute, out uri!) && uri.Scheme == "https"
-            && uri.Host == Host && uri.IsDefaultPort && uri.UserInfo.Length == 0;
+            && uri.Host == host && uri.IsDefaultPort && uri.UserInfo.Length == 0;
 
     private bool IsEntry(string path)
     {
@@ -428,7 +428,7 @@ internal sealed class LocalToolPane : Grid, IDisposable
 
     private void ServeResource(CoreWebView2Environment environment, CoreWebView2WebResourceRequestedEventArgs request)
     {
-        if (!TryLocalUri(request.Request.Uri, out var uri) || request.Request.Method != "GET")
+        if (!TryLocalUri(request.Request.Uri, Host, out var uri) || request.Request.Method != "GET")
         {
             request.Response = environment.CreateWebResourceResponse(null, 403, "Forbidden", string.Empty);
             return;

@@ -86,7 +86,7 @@ internal sealed class WebMediaSurface : Grid, IDisposable
         // Only the player page itself may be shown.
         core.NavigationStarting += (_, e) =>
         {
-            if (!TryLocalUri(e.Uri, out var uri) || uri.AbsolutePath != PagePath) e.Cancel = true;
+            if (!LocalToolPane.TryLocalUri(e.Uri, Host, out var uri) || uri.AbsolutePath != PagePath) e.Cancel = true;
         };
         core.NavigationCompleted += (_, e) =>
         {
@@ -105,7 +105,7 @@ internal sealed class WebMediaSurface : Grid, IDisposable
     /// </summary>
     private void Receive(CoreWebView2WebMessageReceivedEventArgs message)
     {
-        if (_disposed || !TryLocalUri(message.Source, out _)) return;
+        if (_disposed || !LocalToolPane.TryLocalUri(message.Source, Host, out _)) return;
         using var json = JsonDocument.Parse(message.WebMessageAsJson);
         var data = json.RootElement;
         if (data.ValueKind != JsonValueKind.Object || !data.TryGetProperty("type", out var type)) return;
@@ -149,7 +149,7 @@ internal sealed class WebMediaSurface : Grid, IDisposable
 
     private async void ServeResource(CoreWebView2Environment environment, CoreWebView2WebResourceRequestedEventArgs request)
     {
-        if (!TryLocalUri(request.Request.Uri, out var uri) || request.Request.Method != "GET")
+        if (!LocalToolPane.TryLocalUri(request.Request.Uri, Host, out var uri) || request.Request.Method != "GET")
         {
             request.Response = environment.CreateWebResourceResponse(null, 403, "Forbidden", string.Empty);
             return;
@@ -205,10 +205,6 @@ internal sealed class WebMediaSurface : Grid, IDisposable
             $"Content-Type: application/octet-stream\r\nAccept-Ranges: bytes\r\nContent-Range: bytes {start}-{end}/{length}\r\nContent-Length: {buffer.Length}\r\nCache-Control: no-store",
             new MemoryStream(buffer));
     }
-
-    private static bool TryLocalUri(string address, out Uri uri) =>
-        Uri.TryCreate(address, UriKind.Absolute, out uri!) && uri.Scheme == "https"
-            && uri.Host == Host && uri.IsDefaultPort && uri.UserInfo.Length == 0;
 
     public void Seek(double seconds)
     {
