@@ -348,7 +348,7 @@ public partial class VideoSearchPane : UserControl
     {
         _debounce.Stop();
         if (!CanSearch || _index is not { } index || Query.Text.Trim().Length == 0) return;
-        // A running search only flags a rerun, and only when the query changed after it build.
+        // A running search only flags a rerun, and only when the query changed after it started.
         if (_searching) { _searchPending = _activeQueryVersion != _queryVersion; return; }
         _searching = true; UpdateControls();
         try
